@@ -21,15 +21,15 @@ public static class SaveDataManager
         public string player_name { get; set; }
         public string password { get; set; }
         public string last_check_date { get; set; }
-        public Dictionary<string, ScoreData> score_data { get; set; }
-        public List<string> storyRead { get; set; }
-        public List<string> storyUnlocked { get; set; }
+        public Dictionary<string, ScoreData> score_data { get; set; } = new Dictionary<string, ScoreData>();
+        public List<string> storyRead { get; set; } = new List<string>();
+        public List<string> storyUnlocked { get; set; } = new List<string>();
 
-        public Settings settings { get; set; }
+        public Settings settings { get; set; } = new Settings();
 
-        public List<PlayerChart> playerCharts { get; set; }                             // プレイヤー譜面
+        public List<PlayerChart> playerCharts { get; set; } = new List<PlayerChart>();                             // プレイヤー譜面
 
-        public List<News> news { get; set; }
+        public List<News> news { get; set; } = new List<News>();
 
         public int lastPlayedDifficulty { get; set; }
 
@@ -40,8 +40,8 @@ public static class SaveDataManager
     public class ScoreData
     {
         public bool isLocked { get; set; }
-        public Dictionary<string, int> score { get; set; }
-        public Dictionary<string, string> result { get; set; }
+        public Dictionary<string, int> score { get; set; } = new Dictionary<string, int> { { "EASY", 0 }, { "NORMAL", 0 }, { "HARD", 0 } };       // defaultだとすべて0
+        public Dictionary<string, string> result { get; set; } = new Dictionary<string, string> { { "EASY", "" }, { "NORMAL", "" }, { "HARD", "" } };  // defaultだとすべて空文字
     }
 
     public class Settings

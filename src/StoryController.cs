@@ -5,7 +5,6 @@ using UnityEngine.Video;
 using System;
 using UnityEngine.UI;
 using UnityEngine.SceneManagement;
-using GameDirectorAsyncExample;
 using System.IO;
 using System.Runtime;
 using System.Text.RegularExpressions;
