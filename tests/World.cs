@@ -33,6 +33,8 @@ public abstract class World : IDisposable
         try { Directory.Delete(Dir, true); } catch (IOException) { }
     }
 
+    protected static void Server(string url) => Environment.SetEnvironmentVariable("GAME_SERVER_URL", url);
+
     static string FindRepo()
     {
         var d = new DirectoryInfo(AppContext.BaseDirectory);
@@ -53,4 +55,28 @@ public abstract class World : IDisposable
         www.SendWebRequest();
         return UnityEngine.Networking.DownloadHandlerAudioClip.GetContent(www);
     }
+}
+
+/// <summary>A world that runs the program's scenes as the Player builds them, driven by the Player's commands.</summary>
+public abstract class SceneWorld : World
+{
+    readonly Commands commands = new Commands();
+
+    protected SceneWorld() => Scenes.Register();
+
+    protected void Open(string scene) => Engine.LoadScene(scene);
+
+    protected void Run(double seconds) => Engine.RunSeconds(seconds);
+
+    /// <summary>Player command lines, applied at the next frame.</summary>
+    protected void Do(params string[] lines)
+    {
+        foreach (var line in lines) commands.Apply(line);
+    }
+
+    protected static T Find<T>(string name) => GameObject.Find(name).GetComponent<T>();
+
+    protected static string Text(string name) => Find<TMPro.TMP_Text>(name)?.text ?? Find<TMPro.TMP_InputField>(name).text;
+
+    protected static bool Active(string name) => GameObject.Find(name) != null;
 }
