@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -74,9 +76,66 @@ public abstract class SceneWorld : World
         foreach (var line in lines) commands.Apply(line);
     }
 
-    protected static T Find<T>(string name) => GameObject.Find(name).GetComponent<T>();
+    protected static GameObject FindObject(string path)
+    {
+        var names = path.Split('/');
+        var obj = GameObject.Find(names[0]);
+        for (int i = 1; obj != null && i < names.Length; i++) obj = obj.transform.Find(names[i])?.gameObject;
+        return obj != null && obj.activeInHierarchy ? obj : null;
+    }
+
+    protected static T Find<T>(string path) => FindObject(path).GetComponent<T>();
 
     protected static string Text(string name) => Find<TMPro.TMP_Text>(name)?.text ?? Find<TMPro.TMP_InputField>(name).text;
 
-    protected static bool Active(string name) => GameObject.Find(name) != null;
+    protected static bool Active(string path) => FindObject(path) != null;
+}
+
+/// <summary>Scenes against the game-server stand-in, started once in-process on a free loopback port.</summary>
+public abstract class OnlineWorld : SceneWorld
+{
+    static readonly Lazy<string> url = new Lazy<string>(() =>
+    {
+        var app = GameServer.Build(new[] { "--urls", "http://127.0.0.1:0" });
+        app.StartAsync().Wait();
+        return app.Urls.First();
+    });
+    static readonly System.Net.Http.HttpClient client = new System.Net.Http.HttpClient();
+    static int players;
+
+    protected OnlineWorld() => Server(url.Value);
+
+    /// <summary>A player name no other test has used: the server keeps its accounts.</summary>
+    protected static string NewName(string name) => name + System.Threading.Interlocked.Increment(ref players);
+
+    protected static string Post(string path, params (string, string)[] form) =>
+        client.PostAsync(url.Value + path, new System.Net.Http.FormUrlEncodedContent(form.Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2))))
+            .Result.Content.ReadAsStringAsync().Result;
+
+    /// <summary>A verified account, made through the server as the sign-up panel would.</summary>
+    protected static void Account(string name, string password)
+    {
+        Post("/sign-up/sign-up.php", ("player_name", name), ("password", password), ("email", name + "@example.com"));
+        Post("/sign-up/verify.php", ("player_name", name), ("password", password), ("email", name + "@example.com"), ("verification_code", GameServer.Mails[name]));
+    }
+
+    /// <summary>Runs frames (the requests go on in the background) until the condition holds.</summary>
+    protected void Until(Func<bool> condition)
+    {
+        var end = DateTime.UtcNow.AddSeconds(20);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < end, "timed out; the log ends:\n" + string.Join("\n", Log.ToString().Split('\n').TakeLast(15)));
+            Engine.RunFrame();
+            System.Threading.Thread.Sleep(1);
+        }
+    }
+
+    protected void SignIn(string name, string password)
+    {
+        Open("HomeScene");
+        Run(0.1);
+        Do("type ifPlayer " + name, "type ifPassword " + password, "call HomeManager.OnClick sign-in");
+        Until(() => Active("mainUI"));
+    }
 }
