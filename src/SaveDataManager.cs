@@ -23,7 +23,7 @@ public static class SaveDataManager
         public string last_check_date { get; set; }
         public Dictionary<string, ScoreData> score_data { get; set; } = new Dictionary<string, ScoreData>();
         public List<string> storyRead { get; set; } = new List<string>();
-        public List<string> storyUnlocked { get; set; } = new List<string>();
+        public List<string> storyUnlocked { get; set; } = new List<string> { "11" };    // 第1章1話は最初から解放
 
         public Settings settings { get; set; } = new Settings();
 

@@ -6,6 +6,7 @@ using System;
 using UnityEngine.UI;
 using UnityEngine.SceneManagement;
 using System.IO;
+using System.Linq;
 using System.Runtime;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -42,7 +43,7 @@ public class StoryController : MonoBehaviour
     public string movPath = "";
     public TextMeshProUGUI text;
     public Image backGround;
-    private List<string> storyData = new List<string>();
+    private static List<string> storyData = new List<string>();
     private List<string> storyList = new List<string>();
     private Sprite _backgroundSprite;
 
@@ -69,7 +70,8 @@ public class StoryController : MonoBehaviour
 
         // The chapter count is the number of chapter folders, so Up can never select a chapter
         // with no folder.
-        string[] d =  Directory.GetDirectories(Application.dataPath + "/Data/Story/chapter");
+        // Chapter folders and section files are taken in name order, as Windows lists them.
+        string[] d =  Directory.GetDirectories(Application.dataPath + "/Data/Story/chapter").OrderBy(f => f, StringComparer.OrdinalIgnoreCase).ToArray();
         chapterNum = d.Length;
         foreach(string folderName in d)
         {
@@ -77,11 +79,12 @@ public class StoryController : MonoBehaviour
             string folderPath = folderName;
             UnityEngine.Debug.Log(Directory.GetFiles(folderPath).Length);
 
-            foreach(string necknameOfFileName in Directory.GetFiles(folderPath))
+            foreach(string necknameOfFileName in Directory.GetFiles(folderPath).OrderBy(f => f, StringComparer.OrdinalIgnoreCase))
             {
                 string fileName = Path.GetRelativePath(folderName, necknameOfFileName);
-                // Keys are built as folder path plus file name with no separator between them.
-                storyList.Add(folderName + fileName);
+                // Keys are the chapter folder's name followed by the file name, as OnClick builds them:
+                // chapter 1 section 2 gives "12".
+                storyList.Add(Path.GetFileName(folderName) + fileName);
             }
         }
         UnityEngine.Debug.Log(storyList.Count);

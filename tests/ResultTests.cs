@@ -28,7 +28,7 @@ public class ResultTests : SceneWorld
         Assert.Equal(700000, SaveDataManager.GetScore("0", "NORMAL"));
         Assert.Equal(1f, Find<UnityEngine.UI.Image>("lateUI").fillAmount);
         Assert.Equal("", Text("yourRankUI"));
-        Assert.Contains("Cannot resolve destination host", Log.ToString());
+        Until(() => Log.ToString().Contains("Cannot resolve destination host"));
 
         ShowResult(650000, 4, 0);
         Assert.Equal("FULL COMBO", Text("ResultUI"));

@@ -19,7 +19,7 @@ public abstract class World : IDisposable
 
     protected World()
     {
-        CopyFolder(Path.Combine(Repo, "Assets"), Path.Combine(Dir, "Assets"));
+        CopyAssets();
         Directory.SetCurrentDirectory(Dir);
         Environment.SetEnvironmentVariable("PERSISTENT_DATA_PATH", Path.Combine(Dir, "persistent"));
         Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
@@ -27,6 +27,10 @@ public abstract class World : IDisposable
         GameData.Clear();
         SaveDataManager.saveData = new SaveDataManager.SaveData();
         SaveDataManager.playerData = new SaveDataManager.PlayerData();
+        // StoryController keeps its reading state in static fields: as at a fresh start
+        foreach (var (field, value) in new (string, object)[] { ("storyPartNum", 0), ("storyChapterNum", 1), ("arg", 1), ("storytxt", ""),
+            ("isStoryReading", false), ("isMovieWatching", false), ("isTextReading", false), ("storyData", new List<string>()) })
+            typeof(StoryController).GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, value);
     }
 
     public virtual void Dispose()
@@ -44,11 +48,17 @@ public abstract class World : IDisposable
         return d.FullName;
     }
 
-    static void CopyFolder(string from, string to)
+    // Assets/ as committed: what a run of the Player left there (downloads, save folders) is not taken.
+    void CopyAssets()
     {
-        Directory.CreateDirectory(to);
-        foreach (var f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)));
-        foreach (var d in Directory.GetDirectories(from)) CopyFolder(d, Path.Combine(to, Path.GetFileName(d)));
+        var git = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("git", "ls-files Assets")
+            { WorkingDirectory = Repo, RedirectStandardOutput = true });
+        foreach (var file in git.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Dir, file)));
+            File.Copy(Path.Combine(Repo, file), Path.Combine(Dir, file));
+        }
+        git.WaitForExit();
     }
 
     protected static AudioClip LoadClip(string path)
@@ -82,6 +92,18 @@ public abstract class SceneWorld : World
         var obj = GameObject.Find(names[0]);
         for (int i = 1; obj != null && i < names.Length; i++) obj = obj.transform.Find(names[i])?.gameObject;
         return obj != null && obj.activeInHierarchy ? obj : null;
+    }
+
+    /// <summary>Runs frames (the requests go on in the background) until the condition holds.</summary>
+    protected void Until(Func<bool> condition)
+    {
+        var end = DateTime.UtcNow.AddSeconds(20);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < end, "timed out; the log ends:\n" + string.Join("\n", Log.ToString().Split('\n').TakeLast(15)));
+            Engine.RunFrame();
+            System.Threading.Thread.Sleep(1);
+        }
     }
 
     protected static T Find<T>(string path) => FindObject(path).GetComponent<T>();
@@ -119,22 +141,10 @@ public abstract class OnlineWorld : SceneWorld
         Post("/sign-up/verify.php", ("player_name", name), ("password", password), ("email", name + "@example.com"), ("verification_code", GameServer.Mails[name]));
     }
 
-    /// <summary>Runs frames (the requests go on in the background) until the condition holds.</summary>
-    protected void Until(Func<bool> condition)
-    {
-        var end = DateTime.UtcNow.AddSeconds(20);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < end, "timed out; the log ends:\n" + string.Join("\n", Log.ToString().Split('\n').TakeLast(15)));
-            Engine.RunFrame();
-            System.Threading.Thread.Sleep(1);
-        }
-    }
-
     protected void SignIn(string name, string password)
     {
-        Open("HomeScene");
-        Run(0.1);
+        Open(Scenes.First);
+        Run(0.5);
         Do("type ifPlayer " + name, "type ifPassword " + password, "call HomeManager.OnClick sign-in");
         Until(() => Active("mainUI"));
     }
