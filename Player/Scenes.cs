@@ -20,6 +20,7 @@ public static class Scenes
         Engine.RegisterScene("GameScene3D", Game);
         Engine.RegisterScene("ResultScene", Result);
         Engine.RegisterScene("StoryScene", Story);
+        Engine.RegisterScene("PlayerChartSelectScene", PlayerChartSelect);
     }
 
     static GameObject Obj(string name, GameObject parent = null, bool active = true)
@@ -111,11 +112,7 @@ public static class Scenes
 
         for (int i = 0; i < 13; i++)
         {
-            var plate = Obj("song_plate (" + i + ")");
-            plate.AddComponent<Renderer>();
-            Add<TextMeshProUGUI>("song_title", plate);
-            Add<TextMeshProUGUI>("author", plate);
-            Add<Button>("Button", plate);
+            var plate = SongPlate(i);
             Add<SpriteRenderer>("level_back", plate);
             Add<TextMeshProUGUI>("level", plate);
             Add<SpriteRenderer>("result_easy", plate);
@@ -144,6 +141,26 @@ public static class Scenes
         ui.BGMVol_sl = Add<Slider>("BGMVol_sl", ui.SettingPanel);
         ui.tScrollSpeed = Add<TextMeshProUGUI>("tScrollSpeed", ui.SettingPanel);
         ui.tOffset = Add<TextMeshProUGUI>("tOffset", ui.SettingPanel);
+    }
+
+    static GameObject SongPlate(int i)
+    {
+        var plate = Obj("song_plate (" + i + ")");
+        plate.AddComponent<Renderer>();
+        Add<TextMeshProUGUI>("song_title", plate);
+        Add<TextMeshProUGUI>("author", plate);
+        Add<Button>("Button", plate);
+        return plate;
+    }
+
+    static void PlayerChartSelect()
+    {
+        var manager = Add<PlayerChartSelectManager>("PlayerChartSelectManager");
+        var ui = Add<PlayerChart_SS_UIManager>("PlayerChart_SS_UIManager");
+        manager.uiManager = ui;
+        ui.manager = manager;
+        manager.bgm = Add<AudioSource>("bgm");
+        for (int i = 0; i < 13; i++) SongPlate(i);
     }
 
     static void Game()
