@@ -22,9 +22,7 @@ namespace UnityEngine
         }
         public Color color { get; set; } = Color.white;
         public void SetFloat(string property, float value) => floats[property] = value;
-        public float GetFloat(string property) => floats.TryGetValue(property, out var v) ? v : 0f;
         public void SetColor(string property, Color value) => colors[property] = value;
-        public Color GetColor(string property) => colors.TryGetValue(property, out var v) ? v : default;
     }
 
     public class Renderer : Component
@@ -67,7 +65,6 @@ namespace UnityEngine
         public void SetBool(string name, bool value) => values[name] = value;
         public bool GetBool(string name) => values.TryGetValue(name, out var v) && (bool)v;
         public void SetInteger(string name, int value) => values[name] = value;
-        public int GetInteger(string name) => values.TryGetValue(name, out var v) ? (int)v : 0;
     }
 
     public class Texture2D : Object

@@ -101,7 +101,6 @@ namespace UnityEngine
     {
         public Vector3 position { get; set; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
-        public Vector3 localScale { get; set; } = new Vector3(1, 1, 1);
         public Transform parent { get; private set; }
         internal List<Transform> children = new List<Transform>();
 
@@ -196,7 +195,6 @@ namespace UnityEngine
         public static int Frame { get; private set; }
 
         public static void RegisterScene(string name, Action build) => builders[name] = build;
-        public static bool HasScene(string name) => builders.ContainsKey(name);
         public static IEnumerable<GameObject> Objects => objects.Where(o => !o.destroyed).ToList();
 
         /// <summary>Destroys every object of the scene and builds the named one at once.</summary>

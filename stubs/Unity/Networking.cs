@@ -88,7 +88,6 @@ namespace UnityEngine.Networking
         public float downloadProgress => done ? 1f : 0f;
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
-        public long responseCode { get; private set; }
 
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, "GET");
         public static UnityWebRequest Post(string uri, WWWForm formData) => new UnityWebRequest(uri, formData);
@@ -121,10 +120,9 @@ namespace UnityEngine.Networking
                 using var request = new HttpRequestMessage(new HttpMethod(method), target);
                 if (form != null) request.Content = new FormUrlEncodedContent(form.fields);
                 using var response = await client.SendAsync(request);
-                responseCode = (long)response.StatusCode;
                 var body = await response.Content.ReadAsByteArrayAsync();
                 if (response.IsSuccessStatusCode) Finish(Result.Success, null, body);
-                else Finish(Result.ProtocolError, $"HTTP/1.1 {responseCode} {response.ReasonPhrase}", null);
+                else Finish(Result.ProtocolError, $"HTTP/1.1 {(int)response.StatusCode} {response.ReasonPhrase}", null);
             }
             catch (Exception e)
             {

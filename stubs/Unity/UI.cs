@@ -12,7 +12,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
         public void Invoke()
         {
             foreach (var l in listeners.ToArray()) l();
@@ -55,9 +54,7 @@ namespace UnityEngine.UI
     public class Slider : Selectable
     {
         float v;
-        public float minValue { get; set; }
-        public float maxValue { get; set; } = 1f;
-        public float value { get => v; set => v = Math.Clamp(value, minValue, maxValue); }
+        public float value { get => v; set => v = Math.Clamp(value, 0f, 1f); }
     }
 }
 
