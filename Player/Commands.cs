@@ -47,14 +47,16 @@ public class Commands
         }
     }
 
-    static GameObject Find(string path)
+    /// <summary>The active object at a path "parent/child", or null.</summary>
+    public static GameObject FindActive(string path)
     {
         var names = path.Split('/');
         var obj = GameObject.Find(names[0]);
         for (int i = 1; obj != null && i < names.Length; i++) obj = obj.transform.Find(names[i])?.gameObject;
-        if (obj == null) throw new ArgumentException("no active object " + path);
-        return obj;
+        return obj != null && obj.activeInHierarchy ? obj : null;
     }
+
+    static GameObject Find(string path) => FindActive(path) ?? throw new ArgumentException("no active object " + path);
 
     static void Type(string rest)
     {

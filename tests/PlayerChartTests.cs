@@ -33,7 +33,7 @@ public class PlayerChartTests : OnlineWorld
     public void APlayerChartIsDownloadedPlayedAndRanked()
     {
         OpenList();
-        Assert.Equal(manager.charts[manager.selectedChart].songTitle, FindObject("song_plate (6)/song_title").GetComponent<TMPro.TMP_Text>().text);
+        Assert.Equal(manager.charts[manager.selectedChart].songTitle, Commands.FindActive("song_plate (6)/song_title").GetComponent<TMPro.TMP_Text>().text);
         Move("key down");
         string played = Selected;
         Do("key return");

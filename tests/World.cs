@@ -86,14 +86,6 @@ public abstract class SceneWorld : World
         foreach (var line in lines) commands.Apply(line);
     }
 
-    protected static GameObject FindObject(string path)
-    {
-        var names = path.Split('/');
-        var obj = GameObject.Find(names[0]);
-        for (int i = 1; obj != null && i < names.Length; i++) obj = obj.transform.Find(names[i])?.gameObject;
-        return obj != null && obj.activeInHierarchy ? obj : null;
-    }
-
     /// <summary>Runs frames (the requests go on in the background) until the condition holds.</summary>
     protected void Until(Func<bool> condition)
     {
@@ -106,11 +98,11 @@ public abstract class SceneWorld : World
         }
     }
 
-    protected static T Find<T>(string path) => FindObject(path).GetComponent<T>();
+    protected static T Find<T>(string path) => Commands.FindActive(path).GetComponent<T>();
 
     protected static string Text(string name) => Find<TMPro.TMP_Text>(name)?.text ?? Find<TMPro.TMP_InputField>(name).text;
 
-    protected static bool Active(string path) => FindObject(path) != null;
+    protected static bool Active(string path) => Commands.FindActive(path) != null;
 }
 
 /// <summary>Scenes against the game-server stand-in, started once in-process on a free loopback port.</summary>
