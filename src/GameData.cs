@@ -4,35 +4,40 @@ using UnityEngine;
 // シーンをまたいで共有するゲームデータ
 public static class GameData
 {
-    public static Chart chart = new Chart();                                           // 選択中の譜面（songIDが空なら未選択）
-    public static List<Chart> charts = new List<Chart>();                              // 全譜面のヘッダー
-    public static Dictionary<string, AudioClip> audioClips = new Dictionary<string, AudioClip>();  // 楽曲IDごとの音源
-    public static string difficulty = "";
+    static GameData()
+    {
+        Clear();
+    }
 
-    public static string token = "";
-    public static string player_name = "";                                             // 空文字は未ログイン
-    public static bool onlineMode = false;
+    public static Chart chart;  // 選択中の譜面（songIDが空なら未選択）
+    public static List<Chart> charts;  // 全譜面のヘッダー
+    public static Dictionary<string, AudioClip> audioClips;  // 楽曲IDごとの音源
+    public static string difficulty;
 
-    public static bool debugMode = false;
-    public static bool editMode = false;
-    public static bool testPlay = false;
-    public static bool restricted_ChartEditor = false;
-    public static bool playerChartMode = false;
-    public static int startMeasure = 0;
-    public static float bgmStartTime = 0f;
+    public static string token;
+    public static string player_name;  // 空文字は未ログイン
+    public static bool onlineMode;
+
+    public static bool debugMode;
+    public static bool editMode;
+    public static bool testPlay;
+    public static bool restricted_ChartEditor;
+    public static bool playerChartMode;
+    public static int startMeasure;
+    public static float bgmStartTime;
 
     // リザルト
-    public static int score = 0;
-    public static int combo = 0;
-    public static int perfectCount = 0;
-    public static int greatCount = 0;
-    public static int goodCount = 0;
-    public static int badCount = 0;
-    public static int missCount = 0;
-    public static int fastCount = 0;
-    public static int lateCount = 0;
+    public static int score;
+    public static int combo;
+    public static int perfectCount;
+    public static int greatCount;
+    public static int goodCount;
+    public static int badCount;
+    public static int missCount;
+    public static int fastCount;
+    public static int lateCount;
 
-    // すべて初期値に戻す（サインアウト）
+    // すべて初期値に戻す（起動時とサインアウト）
     public static void Clear()
     {
         chart = new Chart();
