@@ -23,12 +23,7 @@ public class PlayTests : SceneWorld
 
     void StartSong()
     {
-        Open(Scenes.First);
-        Run(0.5);
-        Do("call HomeManager.OnClick song_select");
-        Run(0.5);
-        var manager = Find<SongSelectionManager>("SongSelectionManager");
-        manager.selectedChart = GameData.charts.FindIndex(c => c.songID == "0");
+        OpenSongSelect().selectedChart = GameData.charts.FindIndex(c => c.songID == "0");
         Do("call SS_UImanager.UpdateDificulty NORMAL", "key return");
         Run(0.1);
         director = Find<GameDirector>("GameDirector");

@@ -9,14 +9,6 @@ public class SongSelectTests : SceneWorld
 
     string Selected => GameData.charts[manager.selectedChart].songID;
 
-    void OpenSongSelect()
-    {
-        Open(Scenes.First);
-        Run(0.5);
-        Do("call HomeManager.OnClick song_select");
-        Run(0.5);
-        manager = Find<SongSelectionManager>("SongSelectionManager");
-    }
 
     void SelectSong(string id)
     {
@@ -30,7 +22,7 @@ public class SongSelectTests : SceneWorld
     [Fact]
     public void TheWheelMovesAndNormalStartsTheSong()
     {
-        OpenSongSelect();
+        manager = OpenSongSelect();
         int first = manager.selectedChart;
         Do("click song_plate (7)/Button");
         Run(0.5);
@@ -66,7 +58,7 @@ public class SongSelectTests : SceneWorld
     [Fact]
     public void LockedSongsAndMissingDifficultiesDoNotStart()
     {
-        OpenSongSelect();
+        manager = OpenSongSelect();
         SelectSong("1");
         Assert.Equal("???", Text("dt_title"));
         Assert.False(Find<AudioSource>("bgm").isPlaying);
@@ -84,7 +76,7 @@ public class SongSelectTests : SceneWorld
     [Fact]
     public void SettingsPanelKeepsItsChangesAndBackGoesHome()
     {
-        OpenSongSelect();
+        manager = OpenSongSelect();
         Do("call SS_UImanager.OpenSettingPanel true", "call SS_UImanager.IncreaseJudgeCallib true", "call SS_UImanager.IncreaseScrollSpeed false", "set BGMVol_sl 0.5", "set scrollSensitivity_sl 0.75");
         Assert.Equal("0.01", Text("tOffset"));
         Assert.Equal("0.90", Text("tScrollSpeed"));

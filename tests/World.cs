@@ -80,6 +80,16 @@ public abstract class SceneWorld : World
 
     protected void Run(double seconds) => Engine.RunSeconds(seconds);
 
+    /// <summary>From the start, offline, to song select.</summary>
+    protected SongSelectionManager OpenSongSelect()
+    {
+        Open(Scenes.First);
+        Run(0.5);
+        Do("call HomeManager.OnClick song_select");
+        Run(0.5);
+        return Find<SongSelectionManager>("SongSelectionManager");
+    }
+
     /// <summary>Player command lines, applied at the next frame.</summary>
     protected void Do(params string[] lines)
     {
