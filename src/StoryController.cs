@@ -293,8 +293,8 @@ public class StoryController : MonoBehaviour
         UnityEngine.Debug.Log(SaveDataManager.saveData.storyUnlocked.IndexOf(args));
 
         // The story unlocked after this one is taken from storyList at the index this key holds in
-        // storyUnlocked, plus one.
-        if(!SaveDataManager.saveData.storyUnlocked.Contains(storyList[SaveDataManager.saveData.storyUnlocked.IndexOf(args)+1]))
+        // storyUnlocked, plus one; the last story in storyList has none after it and unlocks nothing.
+        if(SaveDataManager.saveData.storyUnlocked.IndexOf(args)+1 < storyList.Count && !SaveDataManager.saveData.storyUnlocked.Contains(storyList[SaveDataManager.saveData.storyUnlocked.IndexOf(args)+1]))
         {
             SaveDataManager.saveData.storyUnlocked.Add(storyList[SaveDataManager.saveData.storyUnlocked.IndexOf(args)+1]);
             for(int c = 0; c < SaveDataManager.saveData.storyUnlocked.Count; c++)

@@ -48,6 +48,7 @@ public class StoryTests : OnlineWorld
         Do("call StoryController.IncreaseStoryPart true", "key return");
         Run(0.1);
         Assert.Equal("2", Text("tPart"));
+        Until(() => Text("text") == "奥へ進むと、大きな影が道をふさいだ。\n逃げ場はない。\n");
         Down();
         Run(0.1);
         Assert.Equal("GameScene3D", Engine.SceneName);
@@ -76,6 +77,14 @@ public class StoryTests : OnlineWorld
         Do("key up");
         Run(0.1);
         Assert.EndsWith("chapter/2/maps/2.png", Find<StoryController>("StoryController").pngPath);
+
+        // 21, the last section in storyList, has none after it to unlock and reads on to its <end>
+        Do("call StoryController.IncreaseStoryPart false", "key return");
+        Until(() => Text("text") == "第2章のはじまり。\n");
+        Down();
+        Assert.Equal("", Text("text"));
+        Assert.Contains("21", SaveDataManager.saveData.storyRead);
+        Assert.DoesNotContain("Exception", Log.ToString());
     }
 
     [Fact]
