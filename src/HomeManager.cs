@@ -250,8 +250,8 @@ public class HomeManager : MonoBehaviour
                 {
                     SaveDataManager.saveData.settings = new SaveDataManager.Settings
                     {
-                        scrollSpeed = float.Parse(ifSpeed.text),
-                        judgeCalibration = float.Parse(ifJudgeTiming.text),
+                        scrollSpeed = float.TryParse(ifSpeed.text, out float speed) ? speed : SaveDataManager.saveData.settings.scrollSpeed,
+                        judgeCalibration = float.TryParse(ifJudgeTiming.text, out float timing) ? timing : SaveDataManager.saveData.settings.judgeCalibration,
                         bgmVol = slBgmVol.value,
                         seVol = slSeVol.value,
                         isKeyTypeDefault = toggles[0].isOn
@@ -288,8 +288,6 @@ public class HomeManager : MonoBehaviour
                 if (ifForgot_Verification_code.text != "")
                 {
                     StartCoroutine(Forgot_Password_Verify(ifForgot_Player.text, ifForgot_Verification_code.text));
-                    reset_passwordPanel.SetActive(true);
-                    forgot_passwordPanel.SetActive(false);
                 }
                 break;
             }
@@ -554,6 +552,7 @@ public class HomeManager : MonoBehaviour
 
                 if (!chartFiles.Contains(song.id))
                 {
+                    bool failed = false;
                     using (UnityWebRequest www = UnityWebRequest.Get(song.chart))
                     {
                         www.downloadHandler = new DownloadHandlerFile(Application.dataPath + "/Data/Songs/" + song.id + ".chart");
@@ -569,6 +568,7 @@ public class HomeManager : MonoBehaviour
                             DownloadProgress.text = Math.Round(nowProgress/complete*100f, 1, MidpointRounding.AwayFromZero).ToString() + "%";
                             yield return null;
                         }
+                        failed |= www.result != UnityWebRequest.Result.Success;
                         count++;
                         nowProgress = count;
                     }
@@ -586,6 +586,7 @@ public class HomeManager : MonoBehaviour
                             DownloadProgress.text = Math.Round(nowProgress/complete*100f, 1, MidpointRounding.AwayFromZero).ToString() + "%";
                             yield return null;
                         }
+                        failed |= www.result != UnityWebRequest.Result.Success;
                         count += 100;
                         nowProgress = count;
                     }
@@ -603,12 +604,21 @@ public class HomeManager : MonoBehaviour
                             DownloadProgress.text = Math.Round(nowProgress/complete*100f, 1, MidpointRounding.AwayFromZero).ToString() + "%";
                             yield return null;
                         }
+                        failed |= www.result != UnityWebRequest.Result.Success;
                         count += 10;
                         nowProgress = count;
 
                         Debug.Log("新曲のダウンロードが完了");
 
                         songDownloadPanel.SetActive(false);
+                    }
+
+                    //どれかが失敗したら残りも消し、確認日時を進めずに次回ダウンロードし直す
+                    if (failed)
+                    {
+                        Debug.Log(song.id + "のダウンロードに失敗");
+                        foreach (string ext in new[] { ".chart", ".mp3", ".png" }) File.Delete(Application.dataPath + "/Data/Songs/" + song.id + ext);
+                        yield break;
                     }
 
                     StartCoroutine(GetBGM(Application.dataPath + "/Data/Songs/" + song.id + ".mp3"));
@@ -713,6 +723,13 @@ public class HomeManager : MonoBehaviour
                         {
                             yield return null;
                         }
+                        //失敗したら確認日時を進めずに次回ダウンロードし直す
+                        if (www.result != UnityWebRequest.Result.Success)
+                        {
+                            Debug.Log(www.error);
+                            File.Delete(zipPath);
+                            yield break;
+                        }
 
                         //解凍
                         using (ZipArchive archive = ZipFile.OpenRead(zipPath))
@@ -804,6 +821,7 @@ public class HomeManager : MonoBehaviour
             if (www.result == UnityWebRequest.Result.ConnectionError || www.result == UnityWebRequest.Result.ProtocolError)
             {
                 Debug.Log(www.error);
+                yield break;
             }
             else
             {
@@ -813,6 +831,7 @@ public class HomeManager : MonoBehaviour
                 {
                     Debug.Log ("認証に失敗");
                     Debug.Log (r);
+                    yield break;
                 }
                 else
                 {
@@ -906,6 +925,7 @@ public class HomeManager : MonoBehaviour
                 else
                 {
                     reset_passwordPanel.SetActive(true);
+                    forgot_passwordPanel.SetActive(false);
 
                     Debug.Log ("認証成功");
                     Debug.Log ("token取得");

@@ -103,7 +103,9 @@ public class StoryController : MonoBehaviour
             if(Input.GetKeyDown(KeyCode.DownArrow)||storyPartNum == 0)
             {
                  StoryProceed();
-
+                 // The key press is used up here, so an <end> line does not also move to another
+                 // chapter below.
+                 return;
             }
         }
      
@@ -146,10 +148,15 @@ public class StoryController : MonoBehaviour
 
     /// <summary>
     /// Handles one story line by its tag and then always moves to the next index, whatever the tag
-    /// was.
+    /// was. While text is still being typed, it only shows that text in full and stays on the line.
     /// </summary>
     void StoryProceed()
     {
+        if(isTextReading)
+        {
+            isTextReading = false;
+            return;
+        }
         movieAlpha.alpha = 0;
         // Tags are checked in this order, so a line holding more than one tag is handled as the
         // first match only.
@@ -170,8 +177,7 @@ public class StoryController : MonoBehaviour
             videoPlayer.source = VideoSource.Url;
             videoPlayer.url = string.Format("{0}/Data/Story/chapter/{1}/movie/{2}.mp4", Application.dataPath, storyChapterNum, movID);
             videoPlayer.Play();
-            // The handler is added each time a movie line runs, so after several movies one loop
-            // end calls FinishPlayingVideo several times.
+            videoPlayer.loopPointReached -= FinishPlayingVideo;
             videoPlayer.loopPointReached += FinishPlayingVideo;
 
         }
@@ -292,11 +298,11 @@ public class StoryController : MonoBehaviour
         }
         UnityEngine.Debug.Log(SaveDataManager.saveData.storyUnlocked.IndexOf(args));
 
-        // The story unlocked after this one is taken from storyList at the index this key holds in
-        // storyUnlocked, plus one; the last story in storyList has none after it and unlocks nothing.
-        if(SaveDataManager.saveData.storyUnlocked.IndexOf(args)+1 < storyList.Count && !SaveDataManager.saveData.storyUnlocked.Contains(storyList[SaveDataManager.saveData.storyUnlocked.IndexOf(args)+1]))
+        // The story unlocked after this one is the next one in storyList; the last story in storyList
+        // has none after it and unlocks nothing.
+        if(storyList.IndexOf(args)+1 < storyList.Count && !SaveDataManager.saveData.storyUnlocked.Contains(storyList[storyList.IndexOf(args)+1]))
         {
-            SaveDataManager.saveData.storyUnlocked.Add(storyList[SaveDataManager.saveData.storyUnlocked.IndexOf(args)+1]);
+            SaveDataManager.saveData.storyUnlocked.Add(storyList[storyList.IndexOf(args)+1]);
             for(int c = 0; c < SaveDataManager.saveData.storyUnlocked.Count; c++)
             {
                 UnityEngine.Debug.Log(SaveDataManager.saveData.storyUnlocked[c]);
@@ -326,9 +332,7 @@ public class StoryController : MonoBehaviour
         UnityEngine.Debug.Log("boke");
         try
         {
-            // This path is relative to the working directory, not Application.dataPath as used
-            // elsewhere.
-            using(var sr = new StreamReader(string.Format("Assets/Data/Story/chapter/{0}/{1}",storyChapter, storySection), System.Text.Encoding.GetEncoding("UTF-8")))
+            using(var sr = new StreamReader(string.Format("{0}/Data/Story/chapter/{1}/{2}", Application.dataPath, storyChapter, storySection), System.Text.Encoding.GetEncoding("UTF-8")))
             {
                 while(!sr.EndOfStream)
                 {
@@ -391,7 +395,9 @@ public class StoryController : MonoBehaviour
         }
         catch (System.Exception e)
         {
-            Console.WriteLine(e.Message);
+            UnityEngine.Debug.LogError(e.Message);
+            // A section that can't be read ends at once, as at an <end> line.
+            storyData.Add("<end>");
         }
 
     }

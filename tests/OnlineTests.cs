@@ -79,8 +79,10 @@ public class OnlineTests : OnlineWorld
         Until(() => Active("verificationPanel"));
         Do("type ifVerify 000000x", "call HomeManager.OnClick verify");
         Until(() => Log.ToString().Contains("verification failed"));
-
+        Run(0.5);
         Assert.True(Active("verificationPanel"));
+        Assert.False(Active("mainUI"));
+        Assert.DoesNotContain("新曲を確認中", Log.ToString());
 
         string other = NewName("nao");
         Open("HomeScene");
@@ -103,8 +105,14 @@ public class OnlineTests : OnlineWorld
         Run(0.1);
         Do("call HomeManager.OnClick forgot_password", "type ifForgot_Player " + name, "call HomeManager.OnClick forgot_password_send_mail");
         Until(() => Active("forgot_passwordPanel/contents2"));
+        Do("type ifForgot_Verification_code 000000x", "call HomeManager.OnClick forgot_password_verify");
+        Until(() => Log.ToString().Contains("verification failed"));
+        Run(0.1);
+        Assert.False(Active("reset_passwordPanel"));
         Do("type ifForgot_Verification_code " + GameServer.Mails[name], "call HomeManager.OnClick forgot_password_verify");
         Until(() => GameData.token != "");
+        Assert.True(Active("reset_passwordPanel"));
+        Assert.False(Active("forgot_passwordPanel"));
         Do("type ifNewPassword1 new_pass", "type ifNewPassword2 new_pass", "call HomeManager.OnClick reset_password");
         Until(() => Log.ToString().Contains("パスワードを変更しました"));
         Assert.Equal("failed", Post("/login/login.php", ("player_name", name), ("password", "old_pass")));
@@ -147,6 +155,44 @@ public class OnlineTests : OnlineWorld
         Assert.Contains("新曲はなかった", Log.ToString());
         Assert.Contains("お知らせはなかった", Log.ToString());
         Assert.Equal(2, SaveDataManager.saveData.news.Count);
+    }
+
+    [Fact]
+    public void AFailedDownloadLeavesNothingAndIsTriedAgainAtTheNextCheck()
+    {
+        string content = Path.Combine(System.AppContext.BaseDirectory, "content");
+        string name = NewName("mei");
+        Account(name, "pass1");
+        File.Move(Path.Combine(content, "songs/2.mp3"), Path.Combine(content, "songs/2.mp3.away"));
+        try
+        {
+            SignIn(name, "pass1");
+        }
+        finally
+        {
+            File.Move(Path.Combine(content, "songs/2.mp3.away"), Path.Combine(content, "songs/2.mp3"));
+        }
+        Assert.Empty(Directory.GetFiles(Path.Combine(Application.dataPath, "Data/Songs"), "2.*"));
+        Assert.Equal("0001/01/01 00:00:00", SaveDataManager.saveData.last_check_date);
+
+        Directory.Move(Path.Combine(content, "story/2"), Path.Combine(content, "story/2.away"));
+        try
+        {
+            GameData.Clear();
+            Open("HomeScene");
+            Until(() => Active("mainUI"));
+        }
+        finally
+        {
+            Directory.Move(Path.Combine(content, "story/2.away"), Path.Combine(content, "story/2"));
+        }
+        Assert.True(File.Exists(Path.Combine(Application.dataPath, "Data/Songs/2.mp3")));
+        Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(Application.dataPath, "Data/Story/chapter"), "2*"));
+        Assert.Equal("0001/01/01 00:00:00", SaveDataManager.saveData.last_check_date);
+
+        GameData.Clear();
+        Open("HomeScene");
+        Until(() => Directory.Exists(Path.Combine(Application.dataPath, "Data/Story/chapter/2")));
     }
 
     void PostResult(string name, int score)

@@ -24,14 +24,22 @@ public class StoryTests : OnlineWorld
         Run(seconds);
     }
 
+    /// <summary>Until the text shows in full and its typing is over.</summary>
+    void Read(string text) => Until(() => Text("text") == text
+        && !(bool)typeof(StoryController).GetField("isTextReading", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null));
+
     [Fact]
     public void ReadingASectionUnlocksTheNextAndTheBossSongUnlocksItsSong()
     {
         OpenStory();
         Do("key return");
-        Until(() => Text("text") == "森の入り口に着いた。\n空はよく晴れている。\n");
+        Run(0.05);
+        // Down while the text is typing shows it in full and stays on it
         Down();
-        Until(() => Text("text") == "ここから先は気をつけて。");
+        Read("森の入り口に着いた。\n空はよく晴れている。\n");
+        Assert.Equal("", Text("characterName"));
+        Down();
+        Read("ここから先は気をつけて。");
         Assert.Equal("ミカ", Text("characterName"));
         Down();
         Assert.EndsWith("chapter/1/image/1.png", story.pngPath);
@@ -48,7 +56,7 @@ public class StoryTests : OnlineWorld
         Do("call StoryController.IncreaseStoryPart true", "key return");
         Run(0.1);
         Assert.Equal("2", Text("tPart"));
-        Until(() => Text("text") == "奥へ進むと、大きな影が道をふさいだ。\n逃げ場はない。\n");
+        Read("奥へ進むと、大きな影が道をふさいだ。\n逃げ場はない。\n");
         Down();
         Run(0.1);
         Assert.Equal("GameScene3D", Engine.SceneName);
@@ -80,7 +88,7 @@ public class StoryTests : OnlineWorld
 
         // 21, the last section in storyList, has none after it to unlock and reads on to its <end>
         Do("call StoryController.IncreaseStoryPart false", "key return");
-        Until(() => Text("text") == "第2章のはじまり。\n");
+        Read("第2章のはじまり。\n");
         Down();
         Assert.Equal("", Text("text"));
         Assert.Contains("21", SaveDataManager.saveData.storyRead);
