@@ -154,18 +154,18 @@ public class GameDirector : MonoBehaviour
         if (GameData.playerChartMode == true) {
             text=Application.dataPath+"/Data/Download/"+GameData.chart.songID + ".chart";
         }
-        StreamReader sr=new StreamReader(text);
+        using StreamReader sr=new StreamReader(text);
         // strの処理
         while(!sr.EndOfStream) {
             string str = sr.ReadLine();
             // Comment lines are skipped before anything else is tested, so a "//" comment never
             // matches the difficulty header or a directive.
-            while (str.Contains("//")) {
+            while (str != null && str.Contains("//")) {
                 str = sr.ReadLine();
             }
             // Chart data starts after the line for this difficulty and level; with no such line
             // the reader is at the end and no notes are built.
-            if (str.Contains(String.Format("DIFFICULTY:{0},{1}",difficulty,level))) {
+            if (str == null || str.Contains(String.Format("DIFFICULTY:{0},{1}",difficulty,level))) {
                 break;
             }
         }
@@ -198,10 +198,10 @@ public class GameDirector : MonoBehaviour
         float delay = 0;
         while (!sr.EndOfStream) {
             string str = sr.ReadLine();
-            while (str.Contains("//")) {
+            while (str != null && str.Contains("//")) {
                 str = sr.ReadLine();
             }
-            if (str == "#END") {break;}
+            if (str == null || str == "#END") {break;}
             if (str.Contains("#")) {
                 if (str.Contains("#DELAY")) {
                     delay += float.Parse(str.Replace("#DELAY ",""));
@@ -341,12 +341,16 @@ public class GameDirector : MonoBehaviour
                                 note.gate = int.Parse(temp2[1])-1;
                                 note.scrollTime = arrowTime/SaveDataManager.saveData.settings.scrollSpeed;
                             }
-                            // A row change overrides the parsed type for every arrow in the step:
-                            // 3 selects upNote and 4 selects downNote in Instantiate_Note.
-                            if (dirSide==1) {
+                            // A row change overrides the parsed type for the step's arrows on the row
+                            // it moves to: 3 selects upNote and 4 selects downNote in Instantiate_Note.
+                            // A long note made so has no hold ticks to score.
+                            if (dirSide==1 && note.gate>=4) {
                                 note.type=3;
-                            } else if(dirSide==-1) {
+                            } else if(dirSide==-1 && note.gate<4) {
                                 note.type=4;
+                            }
+                            if (note.type>2 && note.longNoteTimes!=null) {
+                                totalscore-=perfectScore*note.longNoteTimes.Length;
                             }
 
                             note.id=notesList.Count;
@@ -406,9 +410,11 @@ public class GameDirector : MonoBehaviour
             notesList_notLaunched.Add(notesList[i]);
         }
         nextNotes=GetNextNotes();
+        // With no notes at all the stage is finished from the start.
+        finished = nextNotes.Length==0;
         // If the earliest note would already have needed launching (its scroll time exceeds the
         // lead-in), the clock is pushed back so that note launches 1 s from now.
-        if (nextNotes[0].launchTime+initialNoteTime-AudioSettings.dspTime < 0) {
+        if (!finished && nextNotes[0].launchTime+initialNoteTime-AudioSettings.dspTime < 0) {
             double mitt = -nextNotes[0].launchTime-initialNoteTime+AudioSettings.dspTime+1;
             initialNoteTime+=mitt;
             for(int i=0;i<notesList.Count;i++) {
@@ -665,7 +671,7 @@ public class GameDirector : MonoBehaviour
         using (UnityWebRequest www = UnityWebRequestMultimedia.GetAudioClip(uri, AudioType.MPEG))
         {
             yield return www.SendWebRequest();
-            if(www.result == UnityWebRequest.Result.ConnectionError) {
+            if(www.result != UnityWebRequest.Result.Success) {
                 Debug.Log(www.error);
             } else {
                 music = DownloadHandlerAudioClip.GetContent(www);

@@ -75,6 +75,11 @@ public class LongNoteController : MonoBehaviour
         mr.material = new Material(originalMatl);
     }
 
+    void OnDestroy()
+    {
+        Destroy(mr.material);
+    }
+
     // Update is called once per frame
     void Update()
     {

@@ -96,7 +96,7 @@ public class NoteJudgement : MonoBehaviour
                         else
                         {
                             _gateNoteNum[i]++;
-                            _noteNum++;
+                            if (_noteNum < gameDirector.notesList.Count - 1) _noteNum++;
                         }
                     }
                 }

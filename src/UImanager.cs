@@ -63,6 +63,7 @@ public class UImanager : MonoBehaviour
     /// </summary>
     public float p;
     public Coroutine floorLight;
+    private Coroutine[] floorLightOff = new Coroutine[8];
     public Coroutine judgeLine;
     public Coroutine cameraMove;
     private float[] judgeDestroyCount = new float[8];
@@ -128,7 +129,8 @@ public class UImanager : MonoBehaviour
         bool n = false;
 
         // n is true when the next note to judge has gate / 4 == 1 (integer division, so gate
-        // 4..7), which sends the view to the upper lanes. After the last note n stays false.
+        // 4..7), which sends the view to the upper lanes. The index stops at the last note, so n
+        // then keeps that note's row.
         if (noteJudgement._noteNum < gameDirector.notesList.Count)
         {
             n = gameDirector.notesList[noteJudgement._noteNum].gate / 4 == 1;
@@ -138,89 +140,89 @@ public class UImanager : MonoBehaviour
         if (Input.GetKeyDown(KeyCode.D) && !TopOrBottom)
         {
             StartCoroutine(FloorLightOn(0));
-            // StopCoroutine given a new iterator stops nothing, so both fades can run together and
-            // each exits by its own loop condition.
-            StopCoroutine(FloorLightOff(0));
+            // The lane's fade-out is stopped, so a key pressed again while it runs lights the lane up
+            // again; the fade-in stops by itself when the key is let go.
+            if (floorLightOff[0] != null) StopCoroutine(floorLightOff[0]);
         }
         if (Input.GetKeyUp(KeyCode.D) && !TopOrBottom)
         {
-            StartCoroutine(FloorLightOff(0));
+            floorLightOff[0] = StartCoroutine(FloorLightOff(0));
             StopCoroutine(FloorLightOn(0));
         }
 
         if (Input.GetKeyDown(KeyCode.F) && !TopOrBottom)
         {
             StartCoroutine(FloorLightOn(1));
-            StopCoroutine(FloorLightOff(1));
+            if (floorLightOff[1] != null) StopCoroutine(floorLightOff[1]);
         }
         if (Input.GetKeyUp(KeyCode.F) && !TopOrBottom)
         {
-            StartCoroutine(FloorLightOff(1));
+            floorLightOff[1] = StartCoroutine(FloorLightOff(1));
             StopCoroutine(FloorLightOn(1));
         }
 
         if (Input.GetKeyDown(KeyCode.J) && !TopOrBottom)
         {
             StartCoroutine(FloorLightOn(2));
-            StopCoroutine(FloorLightOff(2));
+            if (floorLightOff[2] != null) StopCoroutine(floorLightOff[2]);
         }
         if (Input.GetKeyUp(KeyCode.J) && !TopOrBottom)
         {
-            StartCoroutine(FloorLightOff(2));
+            floorLightOff[2] = StartCoroutine(FloorLightOff(2));
             StopCoroutine(FloorLightOn(2));
         }
 
         if (Input.GetKeyDown(KeyCode.K) && !TopOrBottom)
         {
             StartCoroutine(FloorLightOn(3));
-            StopCoroutine(FloorLightOff(3));
+            if (floorLightOff[3] != null) StopCoroutine(floorLightOff[3]);
         }
         if (Input.GetKeyUp(KeyCode.K) && !TopOrBottom)
         {
-            StartCoroutine(FloorLightOff(3));
+            floorLightOff[3] = StartCoroutine(FloorLightOff(3));
             StopCoroutine(FloorLightOn(3));
         }
         if (Input.GetKeyDown(KeyCode.D) && TopOrBottom)
         {
             StartCoroutine(FloorLightOn(4));
-            StopCoroutine(FloorLightOff(4));
+            if (floorLightOff[4] != null) StopCoroutine(floorLightOff[4]);
         }
         if (Input.GetKeyUp(KeyCode.D) && TopOrBottom)
         {
-            StartCoroutine(FloorLightOff(4));
+            floorLightOff[4] = StartCoroutine(FloorLightOff(4));
             StopCoroutine(FloorLightOn(4));
         }
 
         if (Input.GetKeyDown(KeyCode.F) && TopOrBottom)
         {
             StartCoroutine(FloorLightOn(5));
-            StopCoroutine(FloorLightOff(5));
+            if (floorLightOff[5] != null) StopCoroutine(floorLightOff[5]);
         }
         if (Input.GetKeyUp(KeyCode.F) && TopOrBottom)
         {
-            StartCoroutine(FloorLightOff(5));
+            floorLightOff[5] = StartCoroutine(FloorLightOff(5));
             StopCoroutine(FloorLightOn(5));
         }
 
         if (Input.GetKeyDown(KeyCode.J) && TopOrBottom)
         {
             StartCoroutine(FloorLightOn(6));
-            StopCoroutine(FloorLightOff(6));
+            if (floorLightOff[6] != null) StopCoroutine(floorLightOff[6]);
         }
         if (Input.GetKeyUp(KeyCode.J) && TopOrBottom)
         {
-            StartCoroutine(FloorLightOff(6));
+            floorLightOff[6] = StartCoroutine(FloorLightOff(6));
             StopCoroutine(FloorLightOn(6));
         }
 
         if (Input.GetKeyDown(KeyCode.K) && TopOrBottom)
         {
             StartCoroutine(FloorLightOn(7));
-            StopCoroutine(FloorLightOff(7));
+            if (floorLightOff[7] != null) StopCoroutine(floorLightOff[7]);
         }
         if (Input.GetKeyUp(KeyCode.K) && TopOrBottom)
         {
-            StartCoroutine(FloorLightOff(7));
+            floorLightOff[7] = StartCoroutine(FloorLightOff(7));
             StopCoroutine(FloorLightOn(7));
         }
 

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -35,6 +37,17 @@ public class PlayTests : SceneWorld
         double target = director.initialNoteTime + noteTime;
         Engine.RunFrames((int)Math.Round((target - AudioSettings.dspTime) / Time.deltaTime) - 1);
         Do(commands);
+    }
+
+    /// <summary>Song 0 with a chart of its own: no notes on EASY, an up long note on NORMAL, an up step with a lower arrow on HARD.</summary>
+    void StartRowsChart(string difficulty)
+    {
+        File.WriteAllText(Path.Combine(Application.dataPath, "Data/Songs/rows.chart"), "DIFFICULTY:EASY,1\n#START\n#END\n"
+            + "DIFFICULTY:NORMAL,8\n#START\n#SCROLLTIME 1\n1:1,3:5{2},0,0\n#END\nDIFFICULTY:HARD,11\n#START\n1:1,1:5&1:2,0,0\n#END\n");
+        GameData.chart = new Chart { songID = "0", chartFile = "rows.chart", bpm = 120, beat = 4, level = new[] { 1, 8, 11 } };
+        GameData.difficulty = difficulty;
+        Open("GameScene3D");
+        Run(0.1);
     }
 
     void Retry()
@@ -137,6 +150,44 @@ public class PlayTests : SceneWorld
         At(6, "key d");
         Run(0.1);
         Assert.Equal("GOOD", Text("judgeText (4)"));
+    }
+
+    [Fact]
+    public void RowChangesAndADifficultyWithoutNotesPlay()
+    {
+        StartRowsChart("NORMAL");
+        director = Find<GameDirector>("GameDirector");
+        At(0, "key d");
+        At(0.5, "key d", "key space");
+        Run(0.02);
+        Assert.Equal("1000000", Text("Score"));
+
+        StartRowsChart("HARD");
+        director = Find<GameDirector>("GameDirector");
+        Assert.Equal(new[] { 0, 3, 0 }, director.notesList.Select(n => n.type));
+
+        // no notes: the stage is over at once
+        StartRowsChart("EASY");
+        Assert.Equal("ResultScene", Engine.SceneName);
+        Assert.DoesNotContain("Exception", Log.ToString());
+    }
+
+    [Fact]
+    public void ALaneLightsUpAgainWhenItsKeyIsPressedDuringTheFade()
+    {
+        StartSong();
+        var light = (float[])typeof(UImanager).GetField("lightval", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+            .GetValue(Find<UImanager>("UImanager"));
+        Do("hold d");
+        Run(0.3);
+        Do("release d");
+        Run(0.05);
+        Assert.InRange(light[0], 0.6f, 0.9f);
+        Do("hold d");
+        Run(0.2);
+        Assert.InRange(light[0], 0.99f, 1.1f);
+        Do("release d");
+        Run(0.02);
     }
 
     [Fact]
