@@ -1,6 +1,7 @@
 using UnityEngine;
 using System;
 using System.IO;
+using System.Globalization;
 using System.Media;
 using UnityEngine.SceneManagement;
 using UnityEngine.Networking;
@@ -182,13 +183,13 @@ public class GameDirector : MonoBehaviour
                 while (str.Contains("//") || str.Contains("#")) {
                     if (str.Contains("#") && !str.Contains("//")) {
                         if (str.Contains("#SCROLLTIME")) {
-                            arrowTime = float.Parse(str.Replace("#SCROLLTIME ",""));
+                            arrowTime = float.Parse(str.Replace("#SCROLLTIME ",""), CultureInfo.InvariantCulture);
                         } else if (str.Contains("#SCROLLSPEED")) {
-                            arrowTime = 1/float.Parse(str.Replace("#SCROLLSPEED ",""));
+                            arrowTime = 1/float.Parse(str.Replace("#SCROLLSPEED ",""), CultureInfo.InvariantCulture);
                         } else if (str.Contains("#BEAT")) {
                             beat = int.Parse(str.Replace("#BEAT ",""));
                         } else if (str.Contains("#BPMCHANGE")) {
-                            bpm = float.Parse(str.Replace("#BPMCHANGE ",""));
+                            bpm = float.Parse(str.Replace("#BPMCHANGE ",""), CultureInfo.InvariantCulture);
                         }
                     }
                     str = sr.ReadLine();
@@ -204,15 +205,15 @@ public class GameDirector : MonoBehaviour
             if (str == null || str == "#END") {break;}
             if (str.Contains("#")) {
                 if (str.Contains("#DELAY")) {
-                    delay += float.Parse(str.Replace("#DELAY ",""));
+                    delay += float.Parse(str.Replace("#DELAY ",""), CultureInfo.InvariantCulture);
                 } else if (str.Contains("#SCROLLTIME")) {
-                    arrowTime = float.Parse(str.Replace("#SCROLLTIME ",""));
+                    arrowTime = float.Parse(str.Replace("#SCROLLTIME ",""), CultureInfo.InvariantCulture);
                 } else if (str.Contains("#SCROLLSPEED")) {
-                    arrowTime = 1/float.Parse(str.Replace("#SCROLLSPEED ",""));
+                    arrowTime = 1/float.Parse(str.Replace("#SCROLLSPEED ",""), CultureInfo.InvariantCulture);
                 } else if (str.Contains("#BEAT")) {
                     beat = int.Parse(str.Replace("#BEAT ",""));
                 } else if (str.Contains("#BPMCHANGE")) {
-                    bpm = float.Parse(str.Replace("#BPMCHANGE ",""));
+                    bpm = float.Parse(str.Replace("#BPMCHANGE ",""), CultureInfo.InvariantCulture);
                 }
             } else {
                 // 1小節の時間
@@ -251,7 +252,7 @@ public class GameDirector : MonoBehaviour
                             //ロングノートがある場合
                             if(arrows[j][0]=='3' &&(arrows[j].Contains("{")) && (arrows[j].Contains("}"))) {
                                 string motionProperty=extract(arrows[j],"{}")[0];
-                                float longBeatNum = float.Parse(motionProperty);
+                                float longBeatNum = float.Parse(motionProperty, CultureInfo.InvariantCulture);
                                 note.longBeatNum=longBeatNum;
                                 arrows[j]=arrows[j].Replace("{"+motionProperty+"}","");
                                 string[] temp2 = arrows[j].Split(':');
@@ -298,9 +299,9 @@ public class GameDirector : MonoBehaviour
                                         while (n+k<motionPropertyElements.Length) {
                                             if (motionPropertyElements[n+k]!="") {
                                                 string[] temp4 = motionPropertyElements[n+k].Split(';');
-                                                nextmp2 = new Vector3(float.Parse(temp4[0]),
-                                                                    float.Parse(temp4[1]),
-                                                                    float.Parse(temp4[2]));
+                                                nextmp2 = new Vector3(float.Parse(temp4[0], CultureInfo.InvariantCulture),
+                                                                    float.Parse(temp4[1], CultureInfo.InvariantCulture),
+                                                                    float.Parse(temp4[2], CultureInfo.InvariantCulture));
                                                 break;
                                             }
                                             n++;
@@ -315,9 +316,9 @@ public class GameDirector : MonoBehaviour
                                         mp2.Add(tempmp2);
                                     } else {
                                         string[] temp4 = motionPropertyElements[k].Split(';');
-                                        Vector3 tempmp2 = new Vector3(float.Parse(temp4[0]),
-                                                                    float.Parse(temp4[1]),
-                                                                    float.Parse(temp4[2]));
+                                        Vector3 tempmp2 = new Vector3(float.Parse(temp4[0], CultureInfo.InvariantCulture),
+                                                                    float.Parse(temp4[1], CultureInfo.InvariantCulture),
+                                                                    float.Parse(temp4[2], CultureInfo.InvariantCulture));
                                         lastmp2 = tempmp2;
                                         mp2.Add(tempmp2);
                                     }

@@ -4,6 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Networking;
 using System.IO;
+using System.Globalization;
 using System.Linq;
 using System;
 using TMPro;
@@ -58,7 +59,7 @@ public class InitialDataLoad : MonoBehaviour
             {
                 yield return www.SendWebRequest();
 
-                if (www.result == UnityWebRequest.Result.ConnectionError)
+                if (www.result != UnityWebRequest.Result.Success)
                 {
                     Debug.Log(www.error);
                     continue;
@@ -93,15 +94,16 @@ public class InitialDataLoad : MonoBehaviour
         {
             Chart charttmp = new Chart();
             charttmp.chartFile = Path.GetFileName(chart[i]);
-            StreamReader sr = new StreamReader(chart[i]);
+            using StreamReader sr = new StreamReader(chart[i]);
 
             while (!sr.EndOfStream)
             {
                 var eachLine = sr.ReadLine();
-                while (eachLine.Contains("//"))
+                while (eachLine != null && eachLine.Contains("//"))
                 {
                     eachLine = sr.ReadLine();
                 }
+                if (eachLine == null) break;
                 if (eachLine == "#START")
                 {
                     while (!sr.EndOfStream)
@@ -151,11 +153,11 @@ public class InitialDataLoad : MonoBehaviour
                         break;
 
                     case "BPM":
-                        charttmp.bpm = float.Parse(eachWord[1]);
+                        charttmp.bpm = float.Parse(eachWord[1], CultureInfo.InvariantCulture);
                         break;
 
                     case "OFFSET":
-                        charttmp.offset = float.Parse(eachWord[1]);
+                        charttmp.offset = float.Parse(eachWord[1], CultureInfo.InvariantCulture);
                         break;
 
                     case "BEAT":
@@ -163,11 +165,11 @@ public class InitialDataLoad : MonoBehaviour
                         break;
 
                     case "SONGVOL":
-                        charttmp.songVol = float.Parse(eachWord[1]) / 100f;
+                        charttmp.songVol = float.Parse(eachWord[1], CultureInfo.InvariantCulture) / 100f;
                         break;
 
                     case "DEMOSTART":
-                        charttmp.demoStart = float.Parse(eachWord[1]);
+                        charttmp.demoStart = float.Parse(eachWord[1], CultureInfo.InvariantCulture);
                         break;
 
                     case "LOCKED":

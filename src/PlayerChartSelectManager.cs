@@ -5,6 +5,7 @@ using UnityEngine.Networking;
 using System.Linq;
 using System.Text.Json;
 using System.IO;
+using System.Globalization;
 using UnityEngine.SceneManagement;
 
 public class PlayerChartSelectManager : MonoBehaviour
@@ -267,19 +268,28 @@ public class PlayerChartSelectManager : MonoBehaviour
 
                 while (!www.isDone)
                     yield return null;
+
+                //失敗したら残さず、次の選択でもう一度ダウンロードする
+                if (www.result != UnityWebRequest.Result.Success)
+                {
+                    Debug.Log(www.error);
+                    if (File.Exists(chartPath)) File.Delete(chartPath);
+                    yield break;
+                }
             }
         }
 
         //chartのダウンロードが完了したら、譜面情報を読み込む
-        StreamReader sr = new StreamReader(chartPath);
+        using StreamReader sr = new StreamReader(chartPath);
 
         while (!sr.EndOfStream)
         {
             var eachLine = sr.ReadLine();
-            while (eachLine.Contains("//"))
+            while (eachLine != null && eachLine.Contains("//"))
             {
                 eachLine = sr.ReadLine();
             }
+            if (eachLine == null) break;
             if (eachLine == "#START")
             {
                 while (!sr.EndOfStream)
@@ -299,16 +309,16 @@ public class PlayerChartSelectManager : MonoBehaviour
                     charts[selectedChart].composer = eachWord[1];
                     break;
                 case "BPM":
-                    charts[selectedChart].bpm = float.Parse(eachWord[1]);
+                    charts[selectedChart].bpm = float.Parse(eachWord[1], CultureInfo.InvariantCulture);
                     break;
                 case "OFFSET":
-                    charts[selectedChart].offset = float.Parse(eachWord[1]);
+                    charts[selectedChart].offset = float.Parse(eachWord[1], CultureInfo.InvariantCulture);
                     break;
                 case "BEAT":
                     charts[selectedChart].beat = int.Parse(eachWord[1]);
                     break;
                 case "SONGVOL":
-                    charts[selectedChart].songVol = float.Parse(eachWord[1]) / 100f;
+                    charts[selectedChart].songVol = float.Parse(eachWord[1], CultureInfo.InvariantCulture) / 100f;
                     break;
                 default:
                     break;
@@ -328,9 +338,10 @@ public class PlayerChartSelectManager : MonoBehaviour
         {
             yield return www.SendWebRequest();
 
-            if (www.result == UnityWebRequest.Result.ConnectionError)
+            if (www.result != UnityWebRequest.Result.Success)
             {
                 Debug.Log(www.error);
+                yield break;
             }
 
             else

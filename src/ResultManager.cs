@@ -302,12 +302,8 @@ public class ResultManager : MonoBehaviour
         BinaryReader br = new BinaryReader(fs);
         byte[] bin = br.ReadBytes((int)br.BaseStream.Length);
         br.Close();
-        int pos = 16;
-        int width = 0;
-        for (int i = 0; i < 4; i++) width = width * 256 + bin[pos++];
-        int height = 0;
-        for (int i = 0; i < 4; i++) height = height * 256 + bin[pos++];
-        Texture2D texture = new Texture2D(width, height);
+        // LoadImageが画像(PNGでもJPEGでも)の大きさに合わせる
+        Texture2D texture = new Texture2D(2, 2);
         texture.LoadImage(bin);
         return Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), Vector2.zero);
     }

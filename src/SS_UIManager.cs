@@ -32,6 +32,7 @@ public class SS_UImanager : MonoBehaviour
 
     public GameObject jacket_light_obj;
     private SpriteRenderer jacket_light;
+    private Sprite jacketSprite;
     public TMP_Text dt_title, dt_author, dt_chartEdit, dt_score;
     private Image easy_btn_sr, normal_btn_sr, hard_btn_sr;
 
@@ -396,17 +397,18 @@ public class SS_UImanager : MonoBehaviour
         BinaryReader BR = new BinaryReader(new FileStream(path, FileMode.Open, FileAccess.Read));
         byte[] imgData = BR.ReadBytes((int)BR.BaseStream.Length);
         BR.Close();
-        // Bytes 16 to 23 are read as two big-endian 32-bit integers, used as the texture's initial
-        // width and height. LoadImage then resizes the texture to the decoded image, so these
-        // values only size the placeholder. The file must hold at least 24 bytes.
-        int i = 16, ImageWidth = 0, ImageHeight = 0; //For start at 0x10
-        for (int l = 0; l < 4; l++)
-            ImageWidth = (ImageWidth * 256) + imgData[i++];
-        for (int l = 0; l < 4; l++)
-            ImageHeight = (ImageHeight * 256) + imgData[i++];
-        Texture2D tex = new Texture2D(ImageWidth, ImageHeight);
+        // LoadImage sizes the texture to the decoded image, PNG or JPEG, so it starts as a 2x2
+        // placeholder.
+        Texture2D tex = new Texture2D(2, 2);
         tex.LoadImage(imgData);
         var sprite = Sprite.Create(tex, new Rect(0.0f, 0.0f, tex.width, tex.height), Vector2.zero);
+        // The jacket made for the last song is released, so scrolling does not pile up textures.
+        if (jacketSprite != null)
+        {
+            Destroy(jacketSprite.texture);
+            Destroy(jacketSprite);
+        }
+        jacketSprite = sprite;
         Jacket_image.sprite = sprite;
 
         Color32[] jTexCol32 = tex.GetPixels32();

@@ -2,6 +2,7 @@ using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Globalization;
 using UnityEngine.SceneManagement;
 using UnityEngine.Networking;
 using System.Text.Json;
@@ -36,18 +37,19 @@ public class SongSelectionManager : MonoBehaviour
             Chart chart = new Chart();
             chart.chartFile = Path.GetFileName(chartPaths[i]);
 
-            StreamReader reader = new StreamReader(chartPaths[i]);
+            using StreamReader reader = new StreamReader(chartPaths[i]);
 
             //譜面データから曲の情報を抽出する
             while (!reader.EndOfStream)
             {
                 string line = reader.ReadLine();
                 // Any line containing "//" anywhere is skipped, not just leading comments; a
-                // comment as the last line leaves line null and the Contains call throws.
-                while (line.Contains("//"))
+                // comment as the last line ends the file.
+                while (line != null && line.Contains("//"))
                 {
                     line = reader.ReadLine();
                 }
+                if (line == null) break;
                 // The note block between #START and #END is skipped here; after the loop line
                 // holds "#END", which matches no header case.
                 if (line == "#START")
@@ -92,10 +94,10 @@ public class SongSelectionManager : MonoBehaviour
                         }
                         break;
                     case "BPM":
-                        chart.bpm = float.Parse(words[1]);
+                        chart.bpm = float.Parse(words[1], CultureInfo.InvariantCulture);
                         break;
                     case "OFFSET":
-                        chart.offset = float.Parse(words[1]);
+                        chart.offset = float.Parse(words[1], CultureInfo.InvariantCulture);
                         break;
                     case "BEAT":
                         chart.beat = int.Parse(words[1]);
@@ -103,13 +105,13 @@ public class SongSelectionManager : MonoBehaviour
                     //第2部　音声
                     case "SONGVOL":
                         // The file gives a percentage, e.g. 80 becomes 0.8.
-                        chart.songVol = float.Parse(words[1]) / 100.0f;
+                        chart.songVol = float.Parse(words[1], CultureInfo.InvariantCulture) / 100.0f;
                         break;
                     case "LOCKED":
                         chart.locked = bool.Parse(words[1]);
                         break;
                     case "DEMOSTART":
-                        chart.demoStart = float.Parse(words[1]);
+                        chart.demoStart = float.Parse(words[1], CultureInfo.InvariantCulture);
                         break;
                 }
             }
@@ -123,8 +125,6 @@ public class SongSelectionManager : MonoBehaviour
             
             chart.wav= Application.dataPath + "/Data/Songs/" + chart.songID + ".mp3";//曲
 
-            // The reader is only closed on the normal path; a parse exception above leaves the
-            // file open.
             reader.Close();
 
             GameData.charts.Add(chart);

@@ -389,17 +389,8 @@ public class UImanager : MonoBehaviour
         byte[] dat = binaryReader.ReadBytes((int)binaryReader.BaseStream.Length);
         binaryReader.Close();
 
-        int pos = 16;
-        int width = 0;
-        // 16バイト(0x10)から始まる4バイト(int値)を読み取って、テクスチャの幅を計算
-        for (int i = 0; i < 4; i++)
-            width = width * 256 + dat[pos++];
-        int height = 0;
-        // 20バイト(0x14)から始まる4バイト(int値)を読み取って、テクスチャの高さを計算
-        for (int i = 0; i < 4; i++)
-            height = height * 256 + dat[pos++];
-
-        Texture2D texture = new Texture2D(width, height);
+        // LoadImageが画像(PNGでもJPEGでも)の大きさに合わせる
+        Texture2D texture = new Texture2D(2, 2);
         texture.LoadImage(dat);
         return Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), Vector2.zero);
     }

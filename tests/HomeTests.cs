@@ -10,6 +10,7 @@ public class HomeTests : SceneWorld
     [Fact]
     public void StartUpLoadsClipsAndChartsThenOpensHome()
     {
+        CommaLocaleAndATrailingComment();
         Open(Scenes.First);
         var text = Find<TMPro.TMP_Text>("loadingtext");
         Run(0.5);
@@ -21,6 +22,7 @@ public class HomeTests : SceneWorld
         Assert.Equal("トロピカル無職", song.songTitle);
         Assert.Equal(new[] { 0, 8, 11 }, song.level);
         Assert.Equal(0.8f, song.songVol);
+        Assert.Equal(-0.64f, song.offset);
         Assert.True(GameData.charts.Single(c => c.songID == "1").locked);
     }
 

@@ -57,6 +57,32 @@ public class PlayerChartTests : OnlineWorld
     }
 
     [Fact]
+    public void AFailedChartDownloadLeavesNothingAndAChartEndingInACommentPlays()
+    {
+        OpenList();
+        string chart = Path.Combine(System.AppContext.BaseDirectory, "content/players", Selected + ".chart");
+        string text = File.ReadAllText(chart);
+        File.Delete(chart);
+        try
+        {
+            Do("key return");
+            Until(() => Log.ToString().Contains("404"));
+            Run(0.1);
+            Assert.Equal("PlayerChartSelectScene", Engine.SceneName);
+            Assert.False(File.Exists(Path.Combine(Application.dataPath, "Data/Download", Selected + ".chart")));
+            Assert.DoesNotContain("Exception", Log.ToString());
+
+            File.WriteAllText(chart, text + "// end\n");
+            Do("key return");
+            Until(() => Engine.SceneName == "GameScene3D");
+        }
+        finally
+        {
+            File.WriteAllText(chart, text);
+        }
+    }
+
+    [Fact]
     public void TheWheelMovesThePreviewAndQuitReturnsToTheList()
     {
         OpenList();

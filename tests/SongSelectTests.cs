@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -22,6 +23,7 @@ public class SongSelectTests : SceneWorld
     [Fact]
     public void TheWheelMovesAndNormalStartsTheSong()
     {
+        CommaLocaleAndATrailingComment();
         manager = OpenSongSelect();
         int first = manager.selectedChart;
         Do("click song_plate (7)/Button");
@@ -53,6 +55,24 @@ public class SongSelectTests : SceneWorld
         Assert.Equal("GameScene3D", Engine.SceneName);
         Assert.Equal("0", GameData.chart.songID);
         Assert.Equal("NORMAL", GameData.difficulty);
+        Assert.Equal(-0.64f, GameData.chart.offset);
+    }
+
+    [Fact]
+    public void AJpegJacketShowsAndTheLastJacketIsReleased()
+    {
+        File.Copy(Path.Combine(Repo, "tests/jacket.jpg"), Path.Combine(Application.dataPath, "Data/Songs/0.png"));
+        manager = OpenSongSelect();
+        SelectSong("0");
+        var jacket = Find<UnityEngine.UI.Image>("Jacket_image").sprite;
+        Assert.Equal(8, jacket.texture.width);
+        Do("key down");
+        Run(0.5);
+        Assert.True(jacket == null);
+        SelectSong("0");
+        Do("call SS_UImanager.UpdateDificulty NORMAL", "key return");
+        Run(0.1);
+        Assert.Equal(8, Find<UnityEngine.UI.Image>("Jacket").sprite.texture.width);
     }
 
     [Fact]

@@ -16,6 +16,7 @@ public abstract class World : IDisposable
     protected static readonly string Repo = FindRepo();
     protected readonly string Dir = Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
     protected readonly StringWriter Log = new StringWriter();
+    readonly System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
 
     protected World()
     {
@@ -35,8 +36,16 @@ public abstract class World : IDisposable
 
     public virtual void Dispose()
     {
+        System.Globalization.CultureInfo.CurrentCulture = culture;
         Directory.SetCurrentDirectory(Repo);
         try { Directory.Delete(Dir, true); } catch (IOException) { }
+    }
+
+    /// <summary>0.chart ends with a comment line, and the machine writes numbers with a decimal comma.</summary>
+    protected static void CommaLocaleAndATrailingComment()
+    {
+        File.AppendAllText(Path.Combine(Application.dataPath, "Data/Songs/0.chart"), "// end\n");
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
     }
 
     protected static void Server(string url) => Environment.SetEnvironmentVariable("GAME_SERVER_URL", url);

@@ -72,7 +72,13 @@ namespace UnityEngine
         Color32[] pixels = new Color32[0];
         public int width { get; private set; }
         public int height { get; private set; }
-        public Texture2D(int width, int height) { this.width = width; this.height = height; }
+        public Texture2D(int width, int height)
+        {
+            // as the engine: a size past its largest texture is refused
+            if (width < 0 || height < 0 || width > 16384 || height > 16384) throw new ArgumentException("Failed to create texture because of invalid parameters.");
+            this.width = width;
+            this.height = height;
+        }
 
         /// <summary>Decodes a PNG (StbImageSharp) and takes its size; false when the data is no image.</summary>
         public bool LoadImage(byte[] data)
