@@ -236,16 +236,12 @@ public class StoryController : MonoBehaviour
             characterName.text = "";
 
         }
-        else if(!isTextReading)
+        else
         {
             characterName.text = "";
             a.alpha = 0.9f;
             CreateScript(storyData[storyPartNum]);
             UnityEngine.Debug.Log(storyData[storyPartNum]);
-        }
-        else
-        {
-            isTextReading = false;
         }
         storyPartNum++;
     }
