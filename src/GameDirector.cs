@@ -45,8 +45,8 @@ public class GameDirector : MonoBehaviour
     public GameObject longNote;
     public GameObject upNote;
     public GameObject downNote;
-    public// レーンに流れるノーツを格納したリスト
-    System.Collections.Generic.List<Note> notesList = new System.Collections.Generic.List<Note>();
+    // レーンに流れるノーツを格納したリスト
+    public List<Note> notesList = new List<Note>();
     Vector3[] instantiatePos = new Vector3[8];
     private int perfectScore=100;
     private int greatScore=98;
@@ -60,20 +60,20 @@ public class GameDirector : MonoBehaviour
     public string chart;
     public float defaultJudgeCalibration;
     public bool autoPlay=false;
-    System.Collections.Generic.List<Note> notesList_notLaunched=new System.Collections.Generic.List<Note>();
+    List<Note> notesList_notLaunched=new List<Note>();
     private Note[] nextNotes;
     public GameObject pausePanel;
     public bool pause;
     public bool play;
     public bool finished;
     public bool isStoryMode;
-    private int noteCouonter2;
+    private int passedNoteCount;
 
     void Start()
     {
         defaultJudgeCalibration=-0.12f;
-        se[0]=new System.Media.SoundPlayer(Application.dataPath+"/ChartMaker/Woodblock.wav");
-        se[1]=new System.Media.SoundPlayer(Application.dataPath+"/ChartMaker/Woodblock.wav");
+        se[0]=new SoundPlayer(Application.dataPath+"/ChartMaker/Woodblock.wav");
+        se[1]=new SoundPlayer(Application.dataPath+"/ChartMaker/Woodblock.wav");
         
         instantiatePos[0] = new Vector3(-1.5f, -0.89f, 100f);
         instantiatePos[1] = new Vector3(-0.5f, -0.89f, 100f);
@@ -287,7 +287,7 @@ public class GameDirector : MonoBehaviour
 
                                 string[] motionPropertyElements = extract(motionProperty,"()");
                                 // mp2=MotionProperty2
-                                System.Collections.Generic.List<Vector3> mp2 = new System.Collections.Generic.List<Vector3>(); 
+                                List<Vector3> mp2 = new List<Vector3>(); 
                                 Vector3 lastmp2 = instantiatePos[note.gate];
                                 
                                 // 動きの記述が飛んでいたら補正
@@ -311,7 +311,7 @@ public class GameDirector : MonoBehaviour
                                         // the first gets (n*last+next)/(n+1); each later one is
                                         // then recomputed from the new last, so the spacing is not
                                         // linear.
-                                        Vector3 tempmp2 = ((float)n * lastmp2 + nextmp2)/(n+1);
+                                        Vector3 tempmp2 = (n * lastmp2 + nextmp2)/(n+1);
                                         lastmp2 = tempmp2;
                                         mp2.Add(tempmp2);
                                     } else {
@@ -384,7 +384,6 @@ public class GameDirector : MonoBehaviour
         int maxNoteCounter = noteCounter.Max();
 
         notes = new Note[8,maxNoteCounter+1];
-        noteCounter.Initialize();
         noteCounter = new int[8];
         for(int i=0;i<notesList.Count;i++) {
             // Notes go into each gate's row in chart order, so every row is sorted by time.
@@ -394,8 +393,8 @@ public class GameDirector : MonoBehaviour
 
         // With a negative offset the note clock starts later by that amount, so music scheduled at
         // initialNoteTime+offset is still at least 3 s ahead of the current dspTime.
-        if ((float)offset < 0) {
-            initialNoteTime = AudioSettings.dspTime - (double)offset + 3;
+        if (offset < 0) {
+            initialNoteTime = AudioSettings.dspTime - offset + 3;
         } else {
             initialNoteTime = AudioSettings.dspTime + 3;
         }
@@ -416,8 +415,8 @@ public class GameDirector : MonoBehaviour
         // If the earliest note would already have needed launching (its scroll time exceeds the
         // lead-in), the clock is pushed back so that note launches 1 s from now.
         if (!finished && nextNotes[0].launchTime+initialNoteTime-AudioSettings.dspTime < 0) {
-            double mitt = -nextNotes[0].launchTime-initialNoteTime+AudioSettings.dspTime+1;
-            initialNoteTime+=mitt;
+            double shift = -nextNotes[0].launchTime-initialNoteTime+AudioSettings.dspTime+1;
+            initialNoteTime+=shift;
             for(int i=0;i<notesList.Count;i++) {
                 notesList[i].launchTime=notesList[i].time-notesList[i].scrollTime;
             }
@@ -482,7 +481,6 @@ public class GameDirector : MonoBehaviour
                     notesList_notLaunched.Remove(nextNotes[i]);
                     nextNotes[i].isLaunched=true;
                 }
-                nextNotes.Initialize();
                 nextNotes=GetNextNotes();
                 if (nextNotes.Length==0) {
                     finished=true;
@@ -490,11 +488,11 @@ public class GameDirector : MonoBehaviour
             }
             // Advances by at most one note per frame and plays the click only while autoPlay is
             // on.
-            if (noteCouonter2<notesList.Count && initialNoteTime + notesList[noteCouonter2].time - AudioSettings.dspTime <= 0) {
+            if (passedNoteCount<notesList.Count && initialNoteTime + notesList[passedNoteCount].time - AudioSettings.dspTime <= 0) {
                 if (autoPlay) {
                     se[0].Play();
                 }
-                noteCouonter2++;
+                passedNoteCount++;
             }
             // F10キーでオートプレイON/OFF(debugで利用)
             if (Input.GetKeyDown(KeyCode.F10)) {
@@ -505,50 +503,50 @@ public class GameDirector : MonoBehaviour
     }
 
     GameObject Instantiate_Note(Note note) {
-        GameObject arakawa = null;
+        GameObject prefab = null;
         if(note.type == 2) {
-            arakawa = longNote;
+            prefab = longNote;
         }else if(note.gate < 4) {
             // 下レーン
             if(note.type == 0) {
-                arakawa = floorNote1;
+                prefab = floorNote1;
             } else if(note.type == 1) {
-                arakawa = floorNote2;
+                prefab = floorNote2;
             } else if (note.type==4) {
-                arakawa = downNote;
+                prefab = downNote;
             }
         } else {
             // 上レーン
             if(note.type == 0) {
-                arakawa = skyNote1;
+                prefab = skyNote1;
             } else if(note.type == 1) {
-                arakawa = skyNote2;
+                prefab = skyNote2;
             } else if (note.type==3) {
-                arakawa = upNote;
+                prefab = upNote;
             }
         }
         // A type with no prefab for its row still gets an empty object, so every note has an
         // instance to activate.
-        if (arakawa==null) {
-            arakawa=new GameObject();
+        if (prefab==null) {
+            prefab=new GameObject();
         }
-        GameObject hamasan = Instantiate(arakawa, instantiatePos[note.gate], Quaternion.identity);
-        hamasan.GetComponent<NoteController>().sec = note.scrollTime;
-        hamasan.GetComponent<NoteController>().motionProperty = note.motionProperty;
-        hamasan.GetComponent<NoteController>().gameDirector = GetComponent<GameDirector>();
+        GameObject noteObject = Instantiate(prefab, instantiatePos[note.gate], Quaternion.identity);
+        noteObject.GetComponent<NoteController>().sec = note.scrollTime;
+        noteObject.GetComponent<NoteController>().motionProperty = note.motionProperty;
+        noteObject.GetComponent<NoteController>().gameDirector = GetComponent<GameDirector>();
         if(note.type == 2){
-            hamasan.GetComponent<NoteController>().type = note.type;
-            hamasan.GetComponent<LongNoteController>().beat = note.longBeatNum;
-            hamasan.GetComponent<LongNoteController>().gate = note.gate;
-            hamasan.GetComponent<LongNoteController>().scrollTime = note.scrollTime;
-            hamasan.GetComponent<LongNoteController>().gameDirector = GetComponent<GameDirector>();
-            hamasan.GetComponent<LongNoteController>().judgeTiming = note.time + initialNoteTime;
+            noteObject.GetComponent<NoteController>().type = note.type;
+            noteObject.GetComponent<LongNoteController>().beat = note.longBeatNum;
+            noteObject.GetComponent<LongNoteController>().gate = note.gate;
+            noteObject.GetComponent<LongNoteController>().scrollTime = note.scrollTime;
+            noteObject.GetComponent<LongNoteController>().gameDirector = GetComponent<GameDirector>();
+            noteObject.GetComponent<LongNoteController>().judgeTiming = note.time + initialNoteTime;
             
         }
         // Instances are made inactive up front and switched on at launch time in Update.
-        hamasan.SetActive(false);
+        noteObject.SetActive(false);
 
-        return hamasan;
+        return noteObject;
     }
 
     // 途中から
@@ -556,7 +554,7 @@ public class GameDirector : MonoBehaviour
     {
         double leastTimeDiff = 0;
         double nowAudioTime = AudioSettings.dspTime;
-        System.Collections.Generic.List<Note> tempNotes = new System.Collections.Generic.List<Note>();
+        List<Note> tempNotes = new List<Note>();
  
         for (int i = 0; i < notesList_notLaunched.Count; i++)
         {
@@ -642,7 +640,7 @@ public class GameDirector : MonoBehaviour
     /// </summary>
     private string[] extract(string str, string symbol) {
         if (symbol.Length!=2) {return new string[]{""};}
-        var list = new System.Collections.Generic.List<string>();
+        var list = new List<string>();
         for (int i=0; i<str.Length;i++) {
 
             if(str[i]==symbol[0]) {
@@ -732,8 +730,8 @@ public class Note
     public double launchTime;
     
     // arrowsのMotionProperty
-    public// {~}が無い場合にはnull
-    Vector3[] motionProperty;
+    // {~}が無い場合にはnull
+    public Vector3[] motionProperty;
     public float longBeatNum;
     public bool isLaunched;
 }
