@@ -22,7 +22,7 @@ public class NoteJudgement : MonoBehaviour
     readonly string[] keytype0 = { "d", "f", "j", "k", "e", "r", "u", "i" };
     readonly string[] keytype1 = { "a", "f", "j", ";", "q", "r", "u", "p" };
 
-    private string[] _dict;
+    private string[] _keys;
 
     /*
      *  lane状態 上レーンなら「1」下レーンなら「0」
@@ -36,11 +36,11 @@ public class NoteJudgement : MonoBehaviour
     {
         if (SaveDataManager.saveData.settings.isKeyTypeDefault)
         {
-            _dict = keytype0;
+            _keys = keytype0;
         }
         else
         {
-            _dict = keytype1;
+            _keys = keytype1;
         }
 
         for (int i = 0; i < 8; ++i)
@@ -72,7 +72,7 @@ public class NoteJudgement : MonoBehaviour
 
                     if (passed_time >= 0)
                     {
-                        int tmp = isLaneUp;
+                        int previousLane = isLaneUp;
 
                         isLaneUp = gameDirector.notes[i, _gateNoteNum[i]].type switch
                         {
@@ -81,7 +81,7 @@ public class NoteJudgement : MonoBehaviour
                             _ => isLaneUp,
                         };
 
-                        isLaneChanged = tmp != isLaneUp;
+                        isLaneChanged = previousLane != isLaneUp;
                     }
 
                     if (passed_time >= 0.125f && gameDirector.notes[i, _gateNoteNum[i]].judge == false)
@@ -101,7 +101,7 @@ public class NoteJudgement : MonoBehaviour
                     }
                 }
 
-                if (i < 4 && GetKeyDown(_dict[i]))
+                if (i < 4 && GetKeyDown(_keys[i]))
                 {
                     Judge(i);
                 }
@@ -111,21 +111,21 @@ public class NoteJudgement : MonoBehaviour
 
     private bool GetKeyDown(string str)
     {
-        if (str == _dict[0] || str == _dict[4])
+        if (str == _keys[0] || str == _keys[4])
         {
-            return Input.GetKeyDown(_dict[0]) || Input.GetKeyDown(_dict[4]);
+            return Input.GetKeyDown(_keys[0]) || Input.GetKeyDown(_keys[4]);
         }
-        else if (str == _dict[1] || str == _dict[5])
+        else if (str == _keys[1] || str == _keys[5])
         {
-            return Input.GetKeyDown(_dict[1]) || Input.GetKeyDown(_dict[5]);
+            return Input.GetKeyDown(_keys[1]) || Input.GetKeyDown(_keys[5]);
         }
-        else if (str == _dict[2] || str == _dict[6])
+        else if (str == _keys[2] || str == _keys[6])
         {
-            return Input.GetKeyDown(_dict[2]) || Input.GetKeyDown(_dict[6]);
+            return Input.GetKeyDown(_keys[2]) || Input.GetKeyDown(_keys[6]);
         }
-        else if (str == _dict[3] || str == _dict[7])
+        else if (str == _keys[3] || str == _keys[7])
         {
-            return Input.GetKeyDown(_dict[3]) || Input.GetKeyDown(_dict[7]);
+            return Input.GetKeyDown(_keys[3]) || Input.GetKeyDown(_keys[7]);
         }
         else
         {
@@ -135,21 +135,21 @@ public class NoteJudgement : MonoBehaviour
 
     private bool GetKey(string str)
     {
-        if (str == _dict[0] || str == _dict[4])
+        if (str == _keys[0] || str == _keys[4])
         {
-            return Input.GetKey(_dict[0]) || Input.GetKey(_dict[4]);
+            return Input.GetKey(_keys[0]) || Input.GetKey(_keys[4]);
         }
-        else if (str == _dict[1] || str == _dict[5])
+        else if (str == _keys[1] || str == _keys[5])
         {
-            return Input.GetKey(_dict[1]) || Input.GetKey(_dict[5]);
+            return Input.GetKey(_keys[1]) || Input.GetKey(_keys[5]);
         }
-        else if (str == _dict[2] || str == _dict[6])
+        else if (str == _keys[2] || str == _keys[6])
         {
-            return Input.GetKey(_dict[2]) || Input.GetKey(_dict[6]);
+            return Input.GetKey(_keys[2]) || Input.GetKey(_keys[6]);
         }
-        else if (str == _dict[3] || str == _dict[7])
+        else if (str == _keys[3] || str == _keys[7])
         {
-            return Input.GetKey(_dict[3]) || Input.GetKey(_dict[7]);
+            return Input.GetKey(_keys[3]) || Input.GetKey(_keys[7]);
         }
         else
         {
@@ -253,7 +253,7 @@ public class NoteJudgement : MonoBehaviour
 
             if (AudioSettings.dspTime > judgeTime)
             {
-                if (GetKey(_dict[x]))
+                if (GetKey(_keys[x]))
                 {
                     gameDirector.UpdateScore("perfect", "");
                     uiManager.Judgement(x, "perfect");
