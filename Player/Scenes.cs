@@ -255,7 +255,7 @@ public static class Scenes
         story.gameObject.AddComponent<VideoPlayer>();
         story.text = Add<TextMeshProUGUI>("text");
         story.backGround = Add<Image>("backGround");
-        Wire(story, "a", Add<CanvasGroup>("textWindow"));
+        Wire(story, "textWindow", Add<CanvasGroup>("textWindow"));
         Wire(story, "characterNameA", Add<CanvasGroup>("characterNameWindow"));
         Wire(story, "characterName", Add<TextMeshProUGUI>("characterName"));
         Wire(story, "movieAlpha", Add<CanvasGroup>("movie"));

@@ -5,6 +5,7 @@ using UnityEngine.Video;
 using System;
 using UnityEngine.UI;
 using UnityEngine.SceneManagement;
+using UnityEngine.Serialization;
 using System.IO;
 using System.Linq;
 using System.Runtime;
@@ -12,8 +13,8 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 /// <summary>
-/// Drives story mode: Up/Down pick a chapter, Return opens section "arg" of it, then Down steps
-/// through the loaded story lines one at a time.
+/// Drives story mode: Up/Down pick a chapter, Return opens its section selectedSection, then Down
+/// steps through the loaded story lines one at a time.
 /// </summary>
 public class StoryController : MonoBehaviour
 {
@@ -26,7 +27,7 @@ public class StoryController : MonoBehaviour
     /// <summary>
     /// Section number within a chapter, kept in 1..3 by IncreaseStoryPart.
     /// </summary>
-    private static int arg = 1; 
+    private static int selectedSection = 1; 
     private static string storytxt = "";
     private static bool isStoryReading = false;
     private static bool isMovieWatching = false;
@@ -48,7 +49,7 @@ public class StoryController : MonoBehaviour
     private Sprite _backgroundSprite;
 
     [SerializeField] VideoPlayer videoPlayer;
-    [SerializeField] CanvasGroup a;
+    [SerializeField, FormerlySerializedAs("a")] CanvasGroup textWindow;
     [SerializeField] CanvasGroup characterNameA;
     [SerializeField] TextMeshProUGUI characterName;
     [SerializeField] CanvasGroup movieAlpha;
@@ -71,17 +72,16 @@ public class StoryController : MonoBehaviour
         // The chapter count is the number of chapter folders, so Up can never select a chapter
         // with no folder.
         // Chapter folders and section files are taken in name order, as Windows lists them.
-        string[] d =  Directory.GetDirectories(Application.dataPath + "/Data/Story/chapter").OrderBy(f => f, StringComparer.OrdinalIgnoreCase).ToArray();
-        chapterNum = d.Length;
-        foreach(string folderName in d)
+        string[] chapterFolders =  Directory.GetDirectories(Application.dataPath + "/Data/Story/chapter").OrderBy(f => f, StringComparer.OrdinalIgnoreCase).ToArray();
+        chapterNum = chapterFolders.Length;
+        foreach(string folderName in chapterFolders)
         {
             UnityEngine.Debug.Log(folderName);
-            string folderPath = folderName;
-            UnityEngine.Debug.Log(Directory.GetFiles(folderPath).Length);
+            UnityEngine.Debug.Log(Directory.GetFiles(folderName).Length);
 
-            foreach(string necknameOfFileName in Directory.GetFiles(folderPath).OrderBy(f => f, StringComparer.OrdinalIgnoreCase))
+            foreach(string filePath in Directory.GetFiles(folderName).OrderBy(f => f, StringComparer.OrdinalIgnoreCase))
             {
-                string fileName = Path.GetRelativePath(folderName, necknameOfFileName);
+                string fileName = Path.GetRelativePath(folderName, filePath);
                 // Keys are the chapter folder's name followed by the file name, as OnClick builds them:
                 // chapter 1 section 2 gives "12".
                 storyList.Add(Path.GetFileName(folderName) + fileName);
@@ -119,7 +119,7 @@ public class StoryController : MonoBehaviour
 
         if(Input.GetKeyDown(KeyCode.Return))
         {
-            OnClick(arg.ToString());
+            OnClick(selectedSection.ToString());
         }
 
          if(Input.GetKeyDown(KeyCode.UpArrow))
@@ -162,7 +162,7 @@ public class StoryController : MonoBehaviour
         // first match only.
         if(storyData[storyPartNum].Contains("<img>"))
         {
-            a.alpha = 0f;
+            textWindow.alpha = 0f;
             // After the tag is removed the rest must parse as an integer, or int.Parse throws.
             imgID = int.Parse(storyData[storyPartNum].Replace("<img>", ""));
             pngPath = string.Format("{0}/Data/Story/chapter/{1}/image/{2}.png", Application.dataPath, storyChapterNum, imgID);
@@ -170,7 +170,7 @@ public class StoryController : MonoBehaviour
         }
         else if(storyData[storyPartNum].Contains("<mov>"))
         {
-            a.alpha = 0f;
+            textWindow.alpha = 0f;
             movieAlpha.alpha = 1;
             isMovieWatching = true;
             movID = int.Parse(storyData[storyPartNum].Replace("<mov>", ""));
@@ -226,7 +226,7 @@ public class StoryController : MonoBehaviour
             characterName.text = "";
             text.text = "";
             isStoryReading = false;
-            a.alpha = 0f;
+            textWindow.alpha = 0f;
             pngPath = string.Format("{0}/Data/Story/chapter/{1}/maps/{2}.png", Application.dataPath, storyChapterNum, storyChapterNum);
             this.backGround.sprite = ReadTexture(pngPath);
         }
@@ -239,7 +239,7 @@ public class StoryController : MonoBehaviour
         else
         {
             characterName.text = "";
-            a.alpha = 0.9f;
+            textWindow.alpha = 0.9f;
             CreateScript(storyData[storyPartNum]);
             UnityEngine.Debug.Log(storyData[storyPartNum]);
         }
@@ -254,19 +254,19 @@ public class StoryController : MonoBehaviour
         Debug.Log("大阪や");
         if(increase)
         {
-            if(arg<3)
+            if(selectedSection<3)
             {
-                arg++;
+                selectedSection++;
             }
-            tPart.text = arg.ToString();
+            tPart.text = selectedSection.ToString();
         }
         else
         {
-            if(arg>1)
+            if(selectedSection>1)
             {
-                arg--;
+                selectedSection--;
             }
-            tPart.text = arg.ToString();
+            tPart.text = selectedSection.ToString();
         }
     }
 
@@ -282,7 +282,7 @@ public class StoryController : MonoBehaviour
             UnityEngine.Debug.Log(storyList[SaveDataManager.saveData.storyUnlocked.IndexOf(args)+1]);
             return;
         }
-        a.alpha = 0.9f;
+        textWindow.alpha = 0.9f;
         isStoryReading = true;
         // Save data is reloaded here, so the unlock check above used the copy that was already in
         // memory.
@@ -311,10 +311,10 @@ public class StoryController : MonoBehaviour
         UnityEngine.Debug.Log(args + " is clicked!!");
         // Only the first two characters are used, so chapter and section numbers must be single
         // digits.
-        char storyChapterNum = args[0];
+        char storyChapter = args[0];
         char storySection = args[1];
         
-        LoadText(storyChapterNum, storySection);
+        LoadText(storyChapter, storySection);
 
         StoryProceed();
     }

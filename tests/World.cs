@@ -29,7 +29,7 @@ public abstract class World : IDisposable
         SaveDataManager.saveData = new SaveDataManager.SaveData();
         SaveDataManager.playerData = new SaveDataManager.PlayerData();
         // StoryController keeps its reading state in static fields: as at a fresh start
-        foreach (var (field, value) in new (string, object)[] { ("storyPartNum", 0), ("storyChapterNum", 1), ("arg", 1), ("storytxt", ""),
+        foreach (var (field, value) in new (string, object)[] { ("storyPartNum", 0), ("storyChapterNum", 1), ("selectedSection", 1), ("storytxt", ""),
             ("isStoryReading", false), ("isMovieWatching", false), ("isTextReading", false), ("storyData", new List<string>()) })
             typeof(StoryController).GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, value);
     }
