@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using TMPro;
 using System.IO;
+using UnityEngine.Serialization;
 
 
 /// <summary>
@@ -61,7 +62,7 @@ public class UImanager : MonoBehaviour
     /// <summary>
     /// Camera blend value from 0 (bottom) to 1 (top), shared by CameraMoveUp and CameraMoveDown.
     /// </summary>
-    public float p;
+    [FormerlySerializedAs("p")] public float cameraBlend;
     public Coroutine floorLight;
     private Coroutine[] floorLightOff = new Coroutine[8];
     public Coroutine judgeLine;
@@ -97,7 +98,7 @@ public class UImanager : MonoBehaviour
         BottomJudgeMatl.SetFloat("_Switch", 1);
         TopOrBottom = false;
 
-        p = 1f;
+        cameraBlend = 1f;
         keys[0] = KeyCode.D;
         keys[1] = KeyCode.F;
         keys[2] = KeyCode.J;
@@ -126,14 +127,14 @@ public class UImanager : MonoBehaviour
 
     void Update()
     {
-        bool n = false;
+        bool nextIsTop = false;
 
-        // n is true when the next note to judge has gate / 4 == 1 (integer division, so gate
-        // 4..7), which sends the view to the upper lanes. The index stops at the last note, so n
-        // then keeps that note's row.
+        // nextIsTop is true when the next note to judge has gate / 4 == 1 (integer division, so gate
+        // 4..7), which sends the view to the upper lanes. The index stops at the last note, so
+        // nextIsTop then keeps that note's row.
         if (noteJudgement._noteNum < gameDirector.notesList.Count)
         {
-            n = gameDirector.notesList[noteJudgement._noteNum].gate / 4 == 1;
+            nextIsTop = gameDirector.notesList[noteJudgement._noteNum].gate / 4 == 1;
         }
         // floor light on/off
         // press
@@ -226,7 +227,7 @@ public class UImanager : MonoBehaviour
             StopCoroutine(FloorLightOn(7));
         }
 
-        if (n && !TopOrBottom)
+        if (nextIsTop && !TopOrBottom)
         {
             TopOrBottom = true;
             if (floorLight != null)
@@ -252,7 +253,7 @@ public class UImanager : MonoBehaviour
             }
             cameraMove = StartCoroutine(CameraMoveDown());
         }
-        else if (!n && TopOrBottom)
+        else if (!nextIsTop && TopOrBottom)
         {
             TopOrBottom = false;
             if (floorLight != null)
@@ -279,31 +280,31 @@ public class UImanager : MonoBehaviour
 
         }
 
-        Debug.Log("p=" + p);
+        Debug.Log("p=" + cameraBlend);
     }
 
     private IEnumerator CameraMoveUp()
     {
-        while(p <1f)
+        while(cameraBlend <1f)
         {
-            // Step 0.06 per frame, about 17 frames from 0 to 1; p may go past 1 (or below 0 on the
+            // Step 0.06 per frame, about 17 frames from 0 to 1; cameraBlend may go past 1 (or below 0 on the
             // way down) by up to one step.
-            p += 0.06f;
+            cameraBlend += 0.06f;
             
-            mainCamera.transform.position = Vector3.Lerp(cameraPos_bottom, cameraPos_top, gammacorrect(5, p));
-            mainCamera.transform.rotation = Quaternion.Euler(Vector3.Lerp(cameraRot_bottom, cameraRot_top, gammacorrect(5, p)));
+            mainCamera.transform.position = Vector3.Lerp(cameraPos_bottom, cameraPos_top, gammacorrect(5, cameraBlend));
+            mainCamera.transform.rotation = Quaternion.Euler(Vector3.Lerp(cameraRot_bottom, cameraRot_top, gammacorrect(5, cameraBlend)));
             yield return null;
         }
     }
 
     private IEnumerator CameraMoveDown()
     {
-        while(p>0)
+        while(cameraBlend>0)
         {
-            p -= 0.06f;
+            cameraBlend -= 0.06f;
             
-            mainCamera.transform.position = Vector3.Lerp(cameraPos_bottom, cameraPos_top, gammacorrect_rot(5, p));
-            mainCamera.transform.rotation = Quaternion.Euler(Vector3.Lerp(cameraRot_bottom, cameraRot_top, gammacorrect_rot(5, p)));
+            mainCamera.transform.position = Vector3.Lerp(cameraPos_bottom, cameraPos_top, gammacorrect_rot(5, cameraBlend));
+            mainCamera.transform.rotation = Quaternion.Euler(Vector3.Lerp(cameraRot_bottom, cameraRot_top, gammacorrect_rot(5, cameraBlend)));
             yield return null;
         }
     }
@@ -422,19 +423,18 @@ public class UImanager : MonoBehaviour
 
     private IEnumerator FloorJudgeLightOn(int i)
     {
-        // This local p hides the camera field p.
-        float p = 0f;
-        while (p <= 0.25f)
+        float elapsed = 0f;
+        while (elapsed <= 0.25f)
         {
-            p += Time.deltaTime;
+            elapsed += Time.deltaTime;
             // The time 0..0.25 s is scaled to 0..1 for _Progress; the last step can pass 1, so the
             // value is set again to exactly 1 after the loop.
-            judgeRen[i].material.SetFloat("_Progress", gammacorrect(5f, 4f * p));
+            judgeRen[i].material.SetFloat("_Progress", gammacorrect(5f, 4f * elapsed));
 
             yield return null;
         }
-        p = 0.25f;
-        judgeRen[i].material.SetFloat("_Progress", gammacorrect(5, 4f * p));
+        elapsed = 0.25f;
+        judgeRen[i].material.SetFloat("_Progress", gammacorrect(5, 4f * elapsed));
     }
 
     private IEnumerator UpJudgeLine()
