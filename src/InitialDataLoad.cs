@@ -47,7 +47,7 @@ public class InitialDataLoad : MonoBehaviour
         string[] mp3 = Directory.GetFiles(Application.dataPath + "/Data/Songs/", "*.mp3");
 
         //プログレスバーの現在のゲージ量
-        float persentage = 0f;
+        float progress = 0f;
         int loadCount = 0;
 
         //すべてのmp3ファイルに対して
@@ -68,15 +68,15 @@ public class InitialDataLoad : MonoBehaviour
                 else
                 {
                     //プログレスバーのゲージを更新
-                    persentage = (float)(++loadCount) / mp3.Length;
+                    progress = (float)(++loadCount) / mp3.Length;
 
                     //進捗状況をログに送信
-                    Debug.Log($"{(persentage * 100).ToString() + "%_" + path}を読み込み");
+                    Debug.Log($"{(progress * 100).ToString() + "%_" + path}を読み込み");
 
-                    loadingtext.text = "Loading " + (persentage * 100).ToString("F0") + "%";
+                    loadingtext.text = "Loading " + (progress * 100).ToString("F0") + "%";
 
                     //プログレスバーに反映
-                    progressBar.fillAmount = persentage;
+                    progressBar.fillAmount = progress;
                 }
 
                 AudioClip audioClip = DownloadHandlerAudioClip.GetContent(www);

@@ -58,8 +58,8 @@ public class PlayerChartSelectManager : MonoBehaviour
     {
         if (charts.Count > 0)
         {
-            float _scroll_amount = Input.GetAxis("Mouse ScrollWheel");//マウスホイールの移動量を取得
-            scroll_amount += _scroll_amount;
+            float delta = Input.GetAxis("Mouse ScrollWheel");//マウスホイールの移動量を取得
+            scroll_amount += delta;
             if (scrolling)
             {
                 if (scroll_amount > scrollSensitivity)
@@ -78,13 +78,13 @@ public class PlayerChartSelectManager : MonoBehaviour
 
             else
             {
-                if (_scroll_amount > 0)
+                if (delta > 0)
                 {
                     scroll_up = true;
                     scrolling = true;
                     scroll_amount = 0.0f;
                 }
-                else if (_scroll_amount < 0)
+                else if (delta < 0)
                 {
                     scroll_down = true;
                     scrolling = true;
@@ -334,7 +334,7 @@ public class PlayerChartSelectManager : MonoBehaviour
     public IEnumerator PlayBGM(string URL)
     {
         bgm.Stop();
-        using (var www = UnityWebRequestMultimedia.GetAudioClip($"{URL}", AudioType.MPEG))
+        using (var www = UnityWebRequestMultimedia.GetAudioClip(URL, AudioType.MPEG))
         {
             yield return www.SendWebRequest();
 

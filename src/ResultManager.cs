@@ -210,7 +210,7 @@ public class ResultManager : MonoBehaviour
         }
         else
         {
-            lateUI.fillAmount = (float)GameData.lateCount / (float)(GameData.fastCount + GameData.lateCount);
+            lateUI.fillAmount = (float)GameData.lateCount / (GameData.fastCount + GameData.lateCount);
         }
         difficultyUI.text = GameData.difficulty + " " + GameData.chart.level[diffs.IndexOf(GameData.difficulty)].ToString();
         if(GameData.difficulty == "EASY")
@@ -270,8 +270,7 @@ public class ResultManager : MonoBehaviour
                 else
                 {
 
-                    Data data = new Data();
-                    data = JsonSerializer.Deserialize<Data>(text);
+                    Data data = JsonSerializer.Deserialize<Data>(text);
                     Debug.Log($"ランキングデータを取得しました。\n{text}");
                     foreach (PlayerRecord r in data.ranking_data)
                     {

@@ -188,7 +188,7 @@ public class SS_UImanager : MonoBehaviour
         // True when the clicked plate lies below the centre within half the wheel, so the wheel
         // steps forward. Otherwise it steps backward. Each step moves one slot until the clicked
         // plate reaches slot 6.
-        bool next = mod(6 - plateRotate - num, 13) > 6 ? true : false;
+        bool next = mod(6 - plateRotate - num, 13) > 6;
 
         // Every step advances selectedChart by one, so after the loop selectedChart has moved by
         // the same signed distance that was used for the jacket.

@@ -72,7 +72,7 @@ public static class SaveDataManager
             Directory.CreateDirectory(Application.persistentDataPath + "/Data/SaveData/Players");
         }
 
-        string path = Application.persistentDataPath + $"/Data/SaveData/players.json";
+        string path = Application.persistentDataPath + "/Data/SaveData/players.json";
         if (File.Exists(path))
         {
             StreamReader sr = new StreamReader(path);
@@ -102,7 +102,7 @@ public static class SaveDataManager
     {
         if(playerData != null && GameData.onlineMode)
         {
-            string path = Application.persistentDataPath + $"/Data/SaveData/players.json";
+            string path = Application.persistentDataPath + "/Data/SaveData/players.json";
             string json_text = JsonSerializer.Serialize(playerData);
             StreamWriter sw = new StreamWriter(path);
             sw.Write(json_text);
