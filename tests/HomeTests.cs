@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// Jobs 1, 3, 7 and 9: start-up load, offline mode, home settings and home navigation.
+// Start-up load, offline mode, home settings and home navigation.
 public class HomeTests : SceneWorld
 {
     [Fact]

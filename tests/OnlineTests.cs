@@ -3,7 +3,8 @@ using System.Text.Json;
 using UnityEngine;
 using Xunit;
 
-// Jobs 2, 4, 5, 6 and 8 against the game-server stand-in.
+// Sign-in, sign-up, forgotten password, sign-out and the downloads after sign-in, against the
+// game-server stand-in.
 public class OnlineTests : OnlineWorld
 {
     [Fact]

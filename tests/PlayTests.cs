@@ -4,7 +4,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-// Jobs 11 and 12: song 0 on NORMAL chosen in song select, played with keys, then the results.
+// Play and results: song 0 on NORMAL chosen in song select, played with keys, then the results.
 public class PlayTests : SceneWorld
 {
     GameDirector director;

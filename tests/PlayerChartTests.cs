@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
-// Job 14: player charts from the game-server stand-in.
+// Player charts from the game-server stand-in.
 public class PlayerChartTests : OnlineWorld
 {
     PlayerChartSelectManager manager;

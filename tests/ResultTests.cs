@@ -1,7 +1,7 @@
 using System.Linq;
 using Xunit;
 
-// Job 12 (offline part): the best score and result kept when online, the ranking empty without a server.
+// Results: the best score and result kept when online, the ranking empty without a server.
 public class ResultTests : SceneWorld
 {
     void ShowResult(int score, int great, int miss)

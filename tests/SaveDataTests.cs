@@ -3,7 +3,7 @@ using System.Text.Json;
 using UnityEngine;
 using Xunit;
 
-// Job 15: the save data, through the calls the scripts make.
+// The save data, through the calls the scripts make.
 public class SaveDataTests : World
 {
     string SaveFile(string player) => Path.Combine(Application.persistentDataPath, "Data/SaveData/Players", player + "_data.json");

@@ -3,7 +3,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-// Job 10: song select.
+// Song select.
 public class SongSelectTests : SceneWorld
 {
     SongSelectionManager manager;

@@ -3,7 +3,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-// Job 16: overlapping clips from the pool of 20; a 21st is dropped.
+// SoundManager: overlapping clips from the pool of 20; a 21st is dropped.
 public class SoundManagerTests : World
 {
     [Fact]

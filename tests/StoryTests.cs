@@ -2,7 +2,7 @@ using System.IO;
 using UnityEngine;
 using Xunit;
 
-// Job 13: story mode, signed in against the game-server stand-in (which brings chapter 2).
+// Story mode, signed in against the game-server stand-in (which brings chapter 2).
 public class StoryTests : OnlineWorld
 {
     StoryController story;
