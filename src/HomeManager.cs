@@ -120,12 +120,12 @@ public class HomeManager : MonoBehaviour
         {
             case "sign-in":
             {
-                string p = ifPlayer.text,
+                string player = ifPlayer.text,
                        pass = ifPassword.text;
 
-                if (p != "" && pass != "")
+                if (player != "" && pass != "")
                 {
-                    StartCoroutine(Login(p, pass));
+                    StartCoroutine(Login(player, pass));
                 }
                 else
                 {
