@@ -76,8 +76,8 @@ public class StoryController : MonoBehaviour
         chapterNum = chapterFolders.Length;
         foreach(string folderName in chapterFolders)
         {
-            UnityEngine.Debug.Log(folderName);
-            UnityEngine.Debug.Log(Directory.GetFiles(folderName).Length);
+            Debug.Log(folderName);
+            Debug.Log(Directory.GetFiles(folderName).Length);
 
             foreach(string filePath in Directory.GetFiles(folderName).OrderBy(f => f, StringComparer.OrdinalIgnoreCase))
             {
@@ -87,10 +87,10 @@ public class StoryController : MonoBehaviour
                 storyList.Add(Path.GetFileName(folderName) + fileName);
             }
         }
-        UnityEngine.Debug.Log(storyList.Count);
+        Debug.Log(storyList.Count);
         foreach (string x in storyList)
         {
-            UnityEngine.Debug.Log(x);
+            Debug.Log(x);
         }
     }
 
@@ -241,7 +241,7 @@ public class StoryController : MonoBehaviour
             characterName.text = "";
             textWindow.alpha = 0.9f;
             CreateScript(storyData[storyPartNum]);
-            UnityEngine.Debug.Log(storyData[storyPartNum]);
+            Debug.Log(storyData[storyPartNum]);
         }
         storyPartNum++;
     }
@@ -275,11 +275,11 @@ public class StoryController : MonoBehaviour
         // The key is the chapter digit followed by the section digit, for example chapter 1
         // section 2 gives "12".
         args = StoryController.storyChapterNum.ToString() + args;
-        UnityEngine.Debug.Log(args);
+        Debug.Log(args);
         if(!SaveDataManager.saveData.storyUnlocked.Contains(args))
         {
-            UnityEngine.Debug.Log(args+ " is Locked!!");
-            UnityEngine.Debug.Log(storyList[SaveDataManager.saveData.storyUnlocked.IndexOf(args)+1]);
+            Debug.Log(args+ " is Locked!!");
+            Debug.Log(storyList[SaveDataManager.saveData.storyUnlocked.IndexOf(args)+1]);
             return;
         }
         textWindow.alpha = 0.9f;
@@ -292,7 +292,7 @@ public class StoryController : MonoBehaviour
         {
             SaveDataManager.saveData.storyRead.Add(args);
         }
-        UnityEngine.Debug.Log(SaveDataManager.saveData.storyUnlocked.IndexOf(args));
+        Debug.Log(SaveDataManager.saveData.storyUnlocked.IndexOf(args));
 
         // The story unlocked after this one is the next one in storyList; the last story in storyList
         // has none after it and unlocks nothing.
@@ -301,14 +301,14 @@ public class StoryController : MonoBehaviour
             SaveDataManager.saveData.storyUnlocked.Add(storyList[storyList.IndexOf(args)+1]);
             for(int c = 0; c < SaveDataManager.saveData.storyUnlocked.Count; c++)
             {
-                UnityEngine.Debug.Log(SaveDataManager.saveData.storyUnlocked[c]);
+                Debug.Log(SaveDataManager.saveData.storyUnlocked[c]);
             }
         }
 
         SaveDataManager.Save(GameData.player_name);
 
 
-        UnityEngine.Debug.Log(args + " is clicked!!");
+        Debug.Log(args + " is clicked!!");
         // Only the first two characters are used, so chapter and section numbers must be single
         // digits.
         char storyChapter = args[0];
@@ -325,7 +325,7 @@ public class StoryController : MonoBehaviour
     /// </summary>
     void LoadText(char storyChapter, char storySection)
     {
-        UnityEngine.Debug.Log("boke");
+        Debug.Log("boke");
         try
         {
             using(var sr = new StreamReader(string.Format("{0}/Data/Story/chapter/{1}/{2}", Application.dataPath, storyChapter, storySection), System.Text.Encoding.GetEncoding("UTF-8")))
@@ -333,7 +333,7 @@ public class StoryController : MonoBehaviour
                 while(!sr.EndOfStream)
                 {
                     var line = sr.ReadLine();
-                    UnityEngine.Debug.Log(line);
+                    Debug.Log(line);
                     // Any line that contains "//" anywhere is skipped as a comment.
                     if(!line.Contains("//"))
                     {
@@ -373,7 +373,7 @@ public class StoryController : MonoBehaviour
                         }
                         else if(string.IsNullOrWhiteSpace(line))
                         {
-                            UnityEngine.Debug.Log("hogehoge");
+                            Debug.Log("hogehoge");
                             // A blank line also adds an empty entry when no text is pending, and
                             // StoryProceed treats that entry as clearing the speaker.
                             storyData.Add(storytxt);
@@ -389,9 +389,9 @@ public class StoryController : MonoBehaviour
                 }
             }
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
-            UnityEngine.Debug.LogError(e.Message);
+            Debug.LogError(e.Message);
             // A section that can't be read ends at once, as at an <end> line.
             storyData.Add("<end>");
         }
